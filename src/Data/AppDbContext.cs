@@ -26,6 +26,7 @@ namespace RestaurantManager.Data
         public DbSet<ExpenseCategory> ExpenseCategories { get; set; } = null!;
         public DbSet<Setting> Settings { get; set; } = null!;
         public DbSet<MachineInfo> MachineInfos { get; set; } = null!;
+        public DbSet<TreasuryEntry> TreasuryEntries { get; set; } = null!;
 
         /// <summary>
         /// Полный путь к файлу базы данных; папка создаётся при первом обращении
@@ -54,6 +55,7 @@ namespace RestaurantManager.Data
         {
             modelBuilder.Entity<User>().HasIndex(u => u.Login).IsUnique();
             modelBuilder.Entity<Setting>().HasIndex(s => s.Key).IsUnique();
+            modelBuilder.Entity<TreasuryEntry>().HasIndex(t => t.SourceKey).IsUnique();
 
             // При удалении пользователя его заказы, мероприятия и расходы остаются без автора
             modelBuilder.Entity<Order>().HasOne(o => o.User).WithMany().OnDelete(DeleteBehavior.SetNull);
