@@ -89,6 +89,19 @@ namespace RestaurantManager.Models
         public string Status { get; set; } = "Planned";
 
         /// <summary>
+        /// Статус для показа в списке, теми же словами, что в окне мероприятия
+        /// </summary>
+        [NotMapped]
+        public string StatusDisplay => Status switch
+        {
+            "Planned" => "Запланировано",
+            "Confirmed" => "Подтверждено",
+            "Completed" => "Завершено",
+            "Cancelled" => "Отменено",
+            _ => Status
+        };
+
+        /// <summary>
         /// Local time at construction, not assigned by the database.
         /// </summary>
         public DateTime CreatedAt { get; set; } = DateTime.Now;

@@ -309,13 +309,15 @@ namespace RestaurantManager.Views
             _ = int.TryParse(txtTableNumber.Text, out var tableNumber);
             _ = int.TryParse(txtGuestCount.Text, out var guestCount);
 
+            // Worked out again from the current rows, so it matches the figure shown by
+            // CalculateTotal, and stored with the event.
+            var subtotal = _eventItems.Sum(i => i?.Total ?? 0);
             decimal serviceChargeAmount = 0;
+            decimal? serviceChargePercent = null;
             if (_serviceChargePercent > 0 && (eventType == "Table" || eventType == "Banquet"))
             {
-                // Worked out again from the current rows, so it matches the figure shown by
-                // CalculateTotal.
-                var subtotal = _eventItems.Sum(i => i?.Total ?? 0);
                 serviceChargeAmount = Math.Round(subtotal * _serviceChargePercent / 100, 2);
+                serviceChargePercent = _serviceChargePercent;
             }
 
             try
@@ -334,7 +336,10 @@ namespace RestaurantManager.Views
                         ContactName = string.IsNullOrWhiteSpace(txtContactName.Text) ? null : txtContactName.Text.Trim(),
                         ContactPhone = string.IsNullOrWhiteSpace(txtContactPhone.Text) ? null : txtContactPhone.Text.Trim(),
                         Status = status,
-                        Description = string.IsNullOrWhiteSpace(txtDescription.Text) ? null : txtDescription.Text.Trim()
+                        Description = string.IsNullOrWhiteSpace(txtDescription.Text) ? null : txtDescription.Text.Trim(),
+                        EstimatedTotal = subtotal + serviceChargeAmount,
+                        ServiceChargePercent = serviceChargePercent,
+                        ServiceChargeAmount = serviceChargePercent.HasValue ? serviceChargeAmount : null
                     };
 
                     context.Events.Add(newEvent);
@@ -391,6 +396,9 @@ namespace RestaurantManager.Views
                         evnt.ContactPhone = string.IsNullOrWhiteSpace(txtContactPhone.Text) ? null : txtContactPhone.Text.Trim();
                         evnt.Status = status;
                         evnt.Description = string.IsNullOrWhiteSpace(txtDescription.Text) ? null : txtDescription.Text.Trim();
+                        evnt.EstimatedTotal = subtotal + serviceChargeAmount;
+                        evnt.ServiceChargePercent = serviceChargePercent;
+                        evnt.ServiceChargeAmount = serviceChargePercent.HasValue ? serviceChargeAmount : null;
 
                         // The items are replaced wholesale: old rows are deleted and the current
                         // list is inserted, all in the one SaveChangesAsync below.

@@ -21,9 +21,9 @@ namespace RestaurantManager.Views
         {
             InitializeComponent();
             // Each window owns its own context, which is disposed in OnClosed. An edited expense
-            // is only saved if this context tracks that instance.
+            // is loaded again in this context, so the edits are saved through it.
             _dbContext = new AppDbContext();
-            _editingExpense = expense;
+            _editingExpense = expense == null ? null : _dbContext.Expenses.Find(expense.Id);
             _isNew = expense == null;
 
             Title = _isNew ? MessageBoxHelper.GetResource("TitleAddExpense", "➕ Новый расход") : MessageBoxHelper.GetResource("TitleEditExpense", "✏️ Изменить расход");
@@ -50,7 +50,7 @@ namespace RestaurantManager.Views
                 // "1250.00" in an invariant-style culture.
                 txtAmount.Text = _editingExpense.Amount.ToString("F2");
                 dpExpenseDate.SelectedDate = _editingExpense.ExpenseDate;
-                cmbPaymentMethod.SelectedValue = _editingExpense.PaymentMethod;
+                cmbPaymentMethod.SelectedItem = cmbPaymentMethod.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Tag as string == _editingExpense.PaymentMethod);
                 txtDescription.Text = _editingExpense.Description;
                 txtReceiptPath.Text = _editingExpense.ReceiptImage;
             }

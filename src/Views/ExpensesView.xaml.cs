@@ -63,6 +63,7 @@ namespace RestaurantManager.Views
             try
             {
                 var expenses = await _dbContext.Expenses
+                    .AsNoTracking()
                     .Include(e => e.Category)
                     .Include(e => e.CreatedUser)
                     .OrderByDescending(e => e.ExpenseDate)
@@ -96,7 +97,7 @@ namespace RestaurantManager.Views
         {
             try
             {
-                var query = _dbContext.Expenses.Include(e => e.Category).Include(e => e.CreatedUser).AsQueryable();
+                var query = _dbContext.Expenses.AsNoTracking().Include(e => e.Category).Include(e => e.CreatedUser).AsQueryable();
 
                 // The picked dates are compared as values with no time part; a From of 01.05 and
                 // To of 31.05 keeps every row dated 01.05 to 31.05 at midnight.
@@ -139,8 +140,8 @@ namespace RestaurantManager.Views
             // warning.
             if (dgExpenses?.SelectedItem is Expense expense)
             {
-                // The editor gets the entity that is bound to the grid, so changes it makes to
-                // that object show up before saving.
+                // The grid holds untracked rows; the editor loads the expense again by Id and
+                // the list is reloaded after a save.
                 var editor = new ExpenseEditorWindow(expense)
                 {
                     Owner = Window.GetWindow(this)

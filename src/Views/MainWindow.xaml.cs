@@ -64,6 +64,7 @@ namespace RestaurantManager.Views
 
             // Скрываем пункты меню для кассира
             SetMenuVisibility(btnMenu, isAdmin);
+            SetMenuVisibility(btnCategories, isAdmin);
             SetMenuVisibility(btnInventory, isAdmin);
             SetMenuVisibility(btnReports, isAdmin);
             SetMenuVisibility(btnSettings, isAdmin);
@@ -105,6 +106,13 @@ namespace RestaurantManager.Views
             if (!IsAdmin()) return;
             MainContent.Content = new MenuView();
             HighlightButton(btnMenu);
+        }
+
+        private void Categories_Click(object sender, RoutedEventArgs e)
+        {
+            if (!IsAdmin()) return;
+            MainContent.Content = new CategoriesView();
+            HighlightButton(btnCategories);
         }
 
         private void Inventory_Click(object sender, RoutedEventArgs e)
@@ -168,7 +176,7 @@ namespace RestaurantManager.Views
         private void HighlightButton(Button activeButton)
         {
             // Сбрасываем все кнопки и подсвечиваем активную
-            Button[] buttons = { btnDashboard, btnOrders, btnMenu, btnInventory, btnEvents, btnReports, btnSettings, btnExpenses, btnFinancialReport };
+            Button[] buttons = { btnDashboard, btnOrders, btnMenu, btnCategories, btnInventory, btnEvents, btnReports, btnSettings, btnExpenses, btnFinancialReport };
             foreach (var btn in buttons)
             {
                 if (btn != null) btn.Background = System.Windows.Media.Brushes.Transparent;

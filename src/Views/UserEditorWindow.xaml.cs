@@ -16,8 +16,8 @@ namespace RestaurantManager.Views
         public UserEditorWindow(User? user)
         {
             InitializeComponent();
-            // The window owns this context for its lifetime; the edited user must be tracked by it
-            // for SaveChangesAsync to persist the edits made in the else branch.
+            // The window owns this context for its lifetime. SettingsView hands over an untracked
+            // user, so the else branch of Save_Click marks it for update in this context.
             _dbContext = new AppDbContext();
             _editingUser = user;
             // A null user means create mode, which makes the password mandatory and enables the
@@ -109,6 +109,7 @@ namespace RestaurantManager.Views
                         // With no usable selection the existing role is kept rather than
                         // overwritten.
                         _editingUser.Role = (cmbRole.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? _editingUser.Role;
+                        _dbContext.Users.Update(_editingUser);
                     }
                 }
 

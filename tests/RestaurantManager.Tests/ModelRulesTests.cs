@@ -20,6 +20,15 @@ namespace RestaurantManager.Tests
         }
 
         [Fact]
+        public void EventStatusDisplay_UsesTheEditorWords()
+        {
+            Assert.Equal("Запланировано", new Event().StatusDisplay);
+            Assert.Equal("Подтверждено", new Event { Status = "Confirmed" }.StatusDisplay);
+            Assert.Equal("Завершено", new Event { Status = "Completed" }.StatusDisplay);
+            Assert.Equal("Отменено", new Event { Status = "Cancelled" }.StatusDisplay);
+        }
+
+        [Fact]
         public void MachineInfo_TrialCountsWholeDaysAndExpires()
         {
             var running = new MachineInfo { ActivationExpiry = DateTime.Now.AddDays(5).AddHours(1) };
