@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using RestaurantManager.Models;
 using Xunit;
@@ -27,12 +28,30 @@ namespace RestaurantManager.Tests
                 .Root!.Elements().ToDictionary(e => (string)e.Attribute(x + "Key")!, e => e.Value);
         }
 
+        /// <summary>
+        /// Ключи, которые программа ищет: первый аргумент GetResource и MessageBoxHelper, заголовок
+        /// (второй аргумент) Show, ShowCustom и Ask, а также DynamicResource в разметке.
+        /// </summary>
+        private static HashSet<string> CodeKeys()
+        {
+            const string key = "\"([A-Za-z][A-Za-z0-9]*)\"";
+            var first = new Regex(@"(?:GetResource|MessageBoxHelper\.\w+)\(\s*" + key);
+            var title = new Regex(@"MessageBoxHelper\.(?:Show|ShowCustom|Ask)\(.*?,\s*" + key + @"\s*[,)]", RegexOptions.Singleline);
+            var dynamic = new Regex(@"\{DynamicResource\s+(\w+)\}");
+            var src = Path.Combine(RepoRoot(), "src");
+            var code = Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories).Select(File.ReadAllText);
+            var markup = Directory.GetFiles(src, "*.xaml", SearchOption.AllDirectories).Select(File.ReadAllText);
+            return code.SelectMany(text => first.Matches(text).Concat(title.Matches(text)))
+                .Concat(markup.SelectMany(text => dynamic.Matches(text)))
+                .Select(m => m.Groups[1].Value)
+                .ToHashSet();
+        }
+
         [Fact]
         public void BothLanguages_HoldEveryKeyTheCodeLooksUp()
         {
-            var keys = File.ReadAllLines(Path.Combine(RepoRoot(), "..", "shared", "resource-keys.tsv"))
-                .Where(l => !l.StartsWith("#") && l.Length > 0)
-                .Select(l => l.Split('\t')[0]);
+            var keys = CodeKeys();
+            Assert.Contains("MsgConfirm", keys);
             foreach (var lang in new[] { "ru", "kk" })
             {
                 var strings = Load(lang);
