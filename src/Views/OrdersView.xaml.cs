@@ -301,6 +301,7 @@ namespace RestaurantManager.Views
                 .Where(oi => oi.OrderId == order.Id)
                 .ToListAsync();
 
+            var needed = new Dictionary<int, decimal>();
             foreach (var item in items)
             {
                 if (item.Dish?.RecipeItems != null)
@@ -308,17 +309,20 @@ namespace RestaurantManager.Views
                     foreach (var recipe in item.Dish.RecipeItems)
                     {
                         // Need per ingredient is recipe quantity times dishes ordered, e.g. 0.2
-                        // per dish and 3 dishes require 0.6. Each recipe line is checked on its
-                        // own, so two dishes sharing one ingredient are not summed against the
-                        // stock.
+                        // per dish and 3 dishes require 0.6, summed over every line of the order
+                        // that uses the same ingredient before it is compared with the stock.
                         var required = recipe.Quantity * item.Quantity;
-                        var ingredient = await _dbContext.Ingredients.FindAsync(recipe.IngredientId);
-                        // A missing ingredient counts as shortage, so the order cannot be
-                        // completed.
-                        if (ingredient == null || ingredient.Stock < required)
-                            return false;
+                        needed[recipe.IngredientId] = needed.GetValueOrDefault(recipe.IngredientId) + required;
                     }
                 }
+            }
+            foreach (var need in needed)
+            {
+                var ingredient = await _dbContext.Ingredients.FindAsync(need.Key);
+                // A missing ingredient counts as shortage, so the order cannot be
+                // completed.
+                if (ingredient == null || ingredient.Stock < need.Value)
+                    return false;
             }
             return true;
         }
