@@ -94,11 +94,13 @@ namespace RestaurantManager.Views
                 foreach (var item in _restockItems)
                 {
                     // FindAsync returns the already tracked instance when the context has one,
-                    // otherwise it queries the database.
+                    // with the stock of an earlier restock, so it is reloaded: the quantity is
+                    // added to the stock as it stands in the database.
                     var ingredient = await _dbContext.Ingredients.FindAsync(item.IngredientId);
                     // Ingredients deleted since they were picked are skipped without a message.
                     if (ingredient != null)
                     {
+                        await _dbContext.Entry(ingredient).ReloadAsync();
                         ingredient.Stock += item.Quantity;
                         
                         // Обновляем цену
