@@ -123,7 +123,11 @@ namespace RestaurantManager.Models
             {
                 var parts = new System.Collections.Generic.List<string>();
 
-                if (!string.IsNullOrWhiteSpace(WaiterName))
+                if (!string.IsNullOrWhiteSpace(OrderNumber) && OrderNumber.StartsWith("EVT-"))
+                {
+                    parts.Add("📅 Мероприятие");
+                }
+                else if (!string.IsNullOrWhiteSpace(WaiterName))
                 {
                     // Both the Russian and Kazakh labels are matched, since either may be stored
                     // in WaiterName.
@@ -135,10 +139,6 @@ namespace RestaurantManager.Models
                     {
                         parts.Add("🛍\uFE0F На вынос");
                     }
-                }
-                else if (!string.IsNullOrWhiteSpace(OrderNumber) && OrderNumber.StartsWith("EVT-"))
-                {
-                    parts.Add("📅 Мероприятие");
                 }
                 else
                 {

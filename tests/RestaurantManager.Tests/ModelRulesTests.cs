@@ -13,6 +13,7 @@ namespace RestaurantManager.Tests
             Assert.Equal("🛍\uFE0F На вынос", new Order { WaiterName = "На вынос" }.Description);
             Assert.Equal("—", new Order { WaiterName = "Иван", HasKaraoke = true }.Description);
             Assert.Equal("📅 Мероприятие", new Order { OrderNumber = "EVT-5", HasVipRoom = true }.Description);
+            Assert.Equal("📅 Мероприятие", new Order { OrderNumber = "EVT-0007", WaiterName = "📅 Мероприятие" }.Description);
 
             var extras = new Order { HasVipRoom = true, VipRoomHours = 3, VipRoomPrice = 5000m, HasKaraoke = true, KaraokePrice = 2000m };
             Assert.Equal("🚪 Кабинка (3 ч) — 15000.00 ₸ • 🎤 Караоке — 2000.00 ₸", extras.Description.Replace(',', '.'));
