@@ -18,7 +18,7 @@ namespace RestaurantManager
             // Инициализируем БД при запуске
             AppDbContext.InitializeDatabase();
             
-            // Обновляем пароль admin до SHA256
+            // Создаём admin, если его ещё нет
             await EnsureAdminPasswordAsync();
 
             // Проверка активации
@@ -65,18 +65,8 @@ namespace RestaurantManager
                 }
                 else
                 {
-                    // Admin должен оставлять пароль 1111 при обновлении программ
-                    if (!adminUser.VerifyPassword("1111"))
-                    {
-                        System.Diagnostics.Debug.WriteLine("⚠️ Пароль admin отличается от 1111. Восстановитель...");
-                        // Восстанавливаем если изменился
-                        adminUser.PasswordHash = Models.User.HashPassword("1111");
-                        await context.SaveChangesAsync();
-                    }
-                    else
-                    {
-                        System.Diagnostics.Debug.WriteLine("✅ Монитор активации начат для MachineID");
-                    }
+                    // Пароль, который admin сменил сам, остаётся как есть
+                    System.Diagnostics.Debug.WriteLine("✅ Admin уже есть.");
                 }
             }
             catch (Exception ex)
