@@ -29,14 +29,6 @@ namespace RestaurantManager.Services
     public static class CurrencyService
     {
         /// <summary>
-        /// Сумма в тенге в валюте учёта; учёт ведётся в тенге, поэтому сумма не меняется
-        /// </summary>
-        public static decimal ConvertFromKzt(decimal amountKzt)
-        {
-            return amountKzt;
-        }
-
-        /// <summary>
         /// Записывает доход в кассу: одна запись на sourceKey, повторный вызов её обновляет.
         /// </summary>
         public static async Task AutoAddToTreasuryAsync(TreasuryRange range, decimal amountKzt, string description,

@@ -14,21 +14,17 @@ namespace RestaurantManager.Views
 {
     public partial class DashboardView : UserControl
     {
-        private readonly AppDbContext _dbContext;
         private bool _isSubscribed;
 
         public DashboardView()
         {
             InitializeComponent();
 
-            // This context is used by LoadDashboardData and is disposed on Unloaded. Reloading
-            // after that point uses a disposed context.
-            _dbContext = new AppDbContext();
-
             LanguageManager.OnLanguageChanged += OnLanguageChanged;
             _isSubscribed = true;
 
             Unloaded += DashboardView_Unloaded;
+            Loaded += DashboardView_Loaded;
 
             LoadDashboardData();
             LoadNotifications();
@@ -42,10 +38,16 @@ namespace RestaurantManager.Views
                 LanguageManager.OnLanguageChanged -= OnLanguageChanged;
                 _isSubscribed = false;
             }
+        }
 
-            Unloaded -= DashboardView_Unloaded;
-
-            _dbContext.Dispose();
+        // При повторном показе панели подписка на смену языка возвращается
+        private void DashboardView_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (!_isSubscribed)
+            {
+                LanguageManager.OnLanguageChanged += OnLanguageChanged;
+                _isSubscribed = true;
+            }
         }
 
         private void OnLanguageChanged()
@@ -183,11 +185,12 @@ namespace RestaurantManager.Views
         {
             try
             {
+                using var context = new AppDbContext();
                 // Загружаем заказы за сегодня
                 var today = DateTime.Today;
                 // Cancelled orders are excluded, so sales, order count, average check and
                 // deliveries all count only non-cancelled orders of today.
-                var ordersToday = await _dbContext.Orders
+                var ordersToday = await context.Orders
                     .Where(o => o.CreatedAt.Date == today && o.Status != "Cancelled")
                     .ToListAsync();
 
@@ -210,7 +213,7 @@ namespace RestaurantManager.Views
                 lblTotalDeliveries.Text = deliveryCount.ToString();
 
                 // Ингредиенты с низким остатком
-                var lowStockIngredients = await _dbContext.Ingredients
+                var lowStockIngredients = await context.Ingredients
                     .Where(i => i.Stock <= i.MinStock)
                     .ToListAsync();
 
@@ -240,7 +243,7 @@ namespace RestaurantManager.Views
                 foreach (var day in lastSevenDays)
                 {
                     // This issues one query per day, seven in all, awaited one after another.
-                    var dayOrders = await _dbContext.Orders
+                    var dayOrders = await context.Orders
                         .Where(o => o.CreatedAt.Date == day.Date && o.Status != "Cancelled")
                         .ToListAsync();
                     double daySum = dayOrders.AsEnumerable().Sum(o => (double)o.TotalAmount);
@@ -261,7 +264,7 @@ namespace RestaurantManager.Views
                 DataContext = viewModel;
 
                 // Топ блюд
-                var topDishesGroup = await _dbContext.OrderItems
+                var topDishesGroup = await context.OrderItems
                     .Include(oi => oi.Dish)
                     .GroupBy(oi => oi.DishId)
                     .Select(g => new

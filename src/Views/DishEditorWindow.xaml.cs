@@ -38,7 +38,7 @@ namespace RestaurantManager.Views
             Title = RestaurantManager.Helpers.MessageBoxHelper.GetResource("TitleDishEditor", "Блюдо");
             
             // LoadCategories is async void and returns at its first await, so the combo box is
-            // still empty when the next lines run.
+            // still empty when the next lines run; it selects the dish's category itself.
             LoadCategories();
             
             if (!_isNew && dish != null)
@@ -73,34 +73,44 @@ namespace RestaurantManager.Views
         }
 
         /// <summary>
-        /// Selects the default category if given, otherwise the first item; an empty table leaves
-        /// nothing selected, and Save then asks for a category.
+        /// Selects the edited dish's category, else the default category if given, otherwise the
+        /// first item; an empty table leaves nothing selected, and Save then asks for a category.
         /// </summary>
         private async void LoadCategories()
         {
             // Очистить существующие категории
             cmbCategory.Items.Clear();
             
-            // Any database error here escapes an async void method and is not caught.
-            var categories = await _dbContext.Categories.OrderBy(c => c.Name).ToListAsync();
+            try
+            {
+                var categories = await _dbContext.Categories.OrderBy(c => c.Name).ToListAsync();
             
-            foreach (var category in categories)
-            {
-                cmbCategory.Items.Add(new ComboBoxItem
+                foreach (var category in categories)
                 {
-                    Content = category.Name,
-                    Tag = category.Id
-                });
-            }
+                    cmbCategory.Items.Add(new ComboBoxItem
+                    {
+                        Content = category.Name,
+                        Tag = category.Id
+                    });
+                }
 
-            // Выбрать категорию по умолчанию, если указана
-            if (_defaultCategoryId.HasValue)
-            {
-                SelectCategoryInComboBox(_defaultCategoryId.Value);
+                // Выбрать категорию блюда или категорию по умолчанию, если указана
+                if (_editingDish != null)
+                {
+                    SelectCategoryInComboBox(_editingDish.CategoryId);
+                }
+                else if (_defaultCategoryId.HasValue)
+                {
+                    SelectCategoryInComboBox(_defaultCategoryId.Value);
+                }
+                else if (cmbCategory.Items.Count > 0)
+                {
+                    cmbCategory.SelectedIndex = 0;
+                }
             }
-            else if (cmbCategory.Items.Count > 0)
+            catch (Exception ex)
             {
-                cmbCategory.SelectedIndex = 0;
+                RestaurantManager.Helpers.MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
 

@@ -18,6 +18,8 @@ namespace RestaurantManager.Views
         private Dish? _selectedDish;
         private int _selectedQuantity = 1;
         private readonly int? _preselectedDishId;
+        // Загрузки идут по очереди: контекст не допускает двух запросов сразу
+        private readonly System.Threading.SemaphoreSlim _loadLock = new(1, 1);
 
         public Dish? SelectedDish => _selectedDish;
         public int SelectedQuantity => _selectedQuantity;
@@ -29,8 +31,8 @@ namespace RestaurantManager.Views
             _preselectedDishId = preselectedDishId;
             Title = RestaurantManager.Helpers.MessageBoxHelper.GetResource("MsgSelectDish", "Выберите блюдо");
             
-            // Both loads are async void and run concurrently on the same context; selecting index
-            // 0 in LoadCategories also triggers a second LoadDishes.
+            // Both loads are async void and take turns on the same context; selecting index 0 in
+            // LoadCategories also triggers a second LoadDishes.
             LoadCategories();
             LoadDishes();
             txtQuantity.Text = quantity.ToString();
@@ -38,6 +40,7 @@ namespace RestaurantManager.Views
 
         private async void LoadCategories()
         {
+            await _loadLock.WaitAsync();
             try
             {
                 var categories = await _dbContext.Categories.OrderBy(c => c.Name).ToListAsync();
@@ -52,9 +55,14 @@ namespace RestaurantManager.Views
                 }
                 cmbCategory.SelectedIndex = 0;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 // Ошибка загрузки категорий
+                MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            finally
+            {
+                _loadLock.Release();
             }
         }
 
@@ -63,6 +71,7 @@ namespace RestaurantManager.Views
         /// </summary>
         private async void LoadDishes(int? categoryId = null)
         {
+            await _loadLock.WaitAsync();
             try
             {
                 var query = _dbContext.Dishes
@@ -89,6 +98,10 @@ namespace RestaurantManager.Views
             catch (Exception ex)
             {
                 MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            finally
+            {
+                _loadLock.Release();
             }
         }
 

@@ -18,8 +18,9 @@ namespace RestaurantManager.Views
         /// </summary>
         private readonly Event? _editingEvent;
         private ObservableCollection<EventItemViewModel> _eventItems;
-        private readonly bool _isNew;
-        private readonly int? _eventId;
+        // После первой записи нового события окно переходит в режим правки
+        private bool _isNew;
+        private int? _eventId;
         /// <summary>
         /// Stays 0 until LoadSettings finishes, and a zero percent means no service charge is
         /// applied or shown.
@@ -38,8 +39,8 @@ namespace RestaurantManager.Views
 
             Title = MessageBoxHelper.GetResource("TitleEventEditor", "Событие");
             // LoadSettings is async void and is not awaited, so the first CalculateTotal below
-            // runs with a zero percent. The label is refreshed once the setting loads, but the
-            // total is not recalculated until the type or the dishes change.
+            // runs with a zero percent. Once the setting loads, the label, the visibility and the
+            // total are refreshed.
             LoadSettings();
             LoadEventTypes();
             LoadStatuses();
@@ -91,11 +92,16 @@ namespace RestaurantManager.Views
                         // differently.
                         _serviceChargePercent = decimal.TryParse(s.Value, out var val) ? val : 0m;
                         UpdateServiceChargeLabel();
+                        UpdateServiceChargeVisibility();
+                        CalculateTotal();
                         break;
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
         }
 
         private void UpdateServiceChargeLabel()
@@ -255,13 +261,14 @@ namespace RestaurantManager.Views
                 // A quantity of zero or less from the selector is treated as 1.
                 var quantity = selector.SelectedQuantity > 0 ? selector.SelectedQuantity : 1;
                 // A dish that is already listed is merged into its row instead of being added
-                // twice. Because the row is a plain class with no change notification, the grid
-                // may not redraw the new quantity.
+                // twice. The row is a plain class with no change notification, so the grid is
+                // refreshed to redraw the new quantity.
                 var existing = _eventItems.FirstOrDefault(i => i.DishId == dish.Id);
                 if (existing != null)
                 {
                     existing.Quantity += quantity;
                     existing.Total = existing.Price * existing.Quantity;
+                    dgEventItems.Items.Refresh();
                 }
                 else
                 {
@@ -346,6 +353,8 @@ namespace RestaurantManager.Views
                     // The event is saved first so that its generated Id exists before the items
                     // that reference it.
                     await context.SaveChangesAsync();
+                    _isNew = false;
+                    _eventId = newEvent.Id;
 
                     if (newEvent.Id > 0)
                     {
@@ -368,11 +377,10 @@ namespace RestaurantManager.Views
                         if (eventType == "Table" || eventType == "Banquet")
                         {
                             // The source key is built from the event Id, one key per event. The
-                            // charge is passed through ConvertFromKzt even though the parameter is
-                            // named amountKzt.
+                            // charge is already in tenge.
                             await CurrencyService.AutoAddToTreasuryAsync(
                                 range: RestaurantManager.Services.TreasuryRange.EventIncome, 
-                                amountKzt: CurrencyService.ConvertFromKzt(serviceChargeAmount), 
+                                amountKzt: serviceChargeAmount, 
                                 description: $"Сервисный сбор: {newEvent.Title}", 
                                 sourceModule: RestaurantManager.Services.TreasurySourceModule.Event, 
                                 sourceId: newEvent.Id, 
@@ -426,7 +434,7 @@ namespace RestaurantManager.Views
                         {
                             await CurrencyService.AutoAddToTreasuryAsync(
                                 range: RestaurantManager.Services.TreasuryRange.EventIncome, 
-                                amountKzt: CurrencyService.ConvertFromKzt(serviceChargeAmount), 
+                                amountKzt: serviceChargeAmount, 
                                 description: $"Сервисный сбор: {evnt.Title}", 
                                 sourceModule: RestaurantManager.Services.TreasurySourceModule.Event, 
                                 sourceId: evnt.Id, 
@@ -440,10 +448,13 @@ namespace RestaurantManager.Views
                             await CurrencyService.AutoRemoveFromTreasuryAsync(sourceModule: RestaurantManager.Services.TreasurySourceModule.Event, sourceId: evnt.Id, isExpense: false);
                         }
                     }
+                    else
+                    {
+                        MessageBoxHelper.ShowCustom("Событие не найдено", "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                        return;
+                    }
                 }
 
-                // Runs even when the edited event was not found, so the caller is told the save
-                // succeeded.
                 DialogResult = true;
                 Close();
             }

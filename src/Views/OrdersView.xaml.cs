@@ -47,8 +47,16 @@ namespace RestaurantManager.Views
             LanguageManager.OnLanguageChanged += UpdateLanguage;
             // Отписка при выгрузке контрола
             this.Unloaded += OrdersView_Unloaded;
+            this.Loaded += OrdersView_Loaded;
 
             LoadOrders();
+        }
+
+        // При повторной загрузке контрола подписка на смену языка возвращается
+        private void OrdersView_Loaded(object sender, RoutedEventArgs e)
+        {
+            LanguageManager.OnLanguageChanged -= UpdateLanguage;
+            LanguageManager.OnLanguageChanged += UpdateLanguage;
         }
 
         private void OrdersView_Unloaded(object sender, RoutedEventArgs e)
@@ -56,7 +64,6 @@ namespace RestaurantManager.Views
             // The static event would otherwise keep this view alive and keep updating a detached
             // grid after unload.
             LanguageManager.OnLanguageChanged -= UpdateLanguage;
-            this.Unloaded -= OrdersView_Unloaded;
         }
 
         private void UpdateLanguage()
@@ -129,6 +136,8 @@ namespace RestaurantManager.Views
         }
 
         private List<Order> _ordersList; // для привязки
+        // Загрузки идут по очереди: контекст не допускает двух запросов сразу
+        private readonly System.Threading.SemaphoreSlim _loadLock = new(1, 1);
 
         /// <summary>
         /// Async void: callers do not wait for it, so page info and grid update after the query
@@ -136,6 +145,7 @@ namespace RestaurantManager.Views
         /// </summary>
         private async void LoadOrders()
         {
+            await _loadLock.WaitAsync();
             try
             {
                 var query = _dbContext.Orders.AsQueryable();
@@ -188,6 +198,10 @@ namespace RestaurantManager.Views
             {
                 MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
             }
+            finally
+            {
+                _loadLock.Release();
+            }
         }
 
         private void NewOrder_Click(object sender, RoutedEventArgs e)
@@ -238,8 +252,7 @@ namespace RestaurantManager.Views
                     {
                         // Status, completion time and stock deductions all go into one
                         // SaveChangesAsync, so they are written together or not at all. If the
-                        // save throws, the tracked changes stay in _dbContext and would go out
-                        // with the next save.
+                        // save throws, the tracked changes are dropped and the list is reloaded.
                         selected.Status = "Completed";
                         selected.CompletedAt = DateTime.Now;
                         // Списываем ингредиенты
@@ -250,6 +263,8 @@ namespace RestaurantManager.Views
                     }
                     catch (Exception ex)
                     {
+                        _dbContext.ChangeTracker.Clear();
+                        LoadOrders();
                         MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }
@@ -284,6 +299,8 @@ namespace RestaurantManager.Views
                     }
                     catch (Exception ex)
                     {
+                        _dbContext.ChangeTracker.Clear();
+                        LoadOrders();
                         MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                 }

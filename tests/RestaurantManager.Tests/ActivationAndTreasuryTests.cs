@@ -62,9 +62,9 @@ namespace RestaurantManager.Tests
         [Fact]
         public async Task Treasury_AddsOncePerKey_UpdatesAndRemoves()
         {
-            await CurrencyService.AutoAddToTreasuryAsync(TreasuryRange.EventIncome, CurrencyService.ConvertFromKzt(1000m),
+            await CurrencyService.AutoAddToTreasuryAsync(TreasuryRange.EventIncome, 1000m,
                 "Сервисный сбор: Банкет", TreasurySourceModule.Event, 7, "event_7_service_charge");
-            await CurrencyService.AutoAddToTreasuryAsync(TreasuryRange.EventIncome, CurrencyService.ConvertFromKzt(1250m),
+            await CurrencyService.AutoAddToTreasuryAsync(TreasuryRange.EventIncome, 1250m,
                 "Сервисный сбор: Банкет 2", TreasurySourceModule.Event, 7, "event_7_service_charge");
             await CurrencyService.AutoAddToTreasuryAsync(TreasuryRange.EventIncome, 300m,
                 "Сервисный сбор: Столик", TreasurySourceModule.Event, 8, "event_8_service_charge");
