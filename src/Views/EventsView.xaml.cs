@@ -137,19 +137,20 @@ public partial class EventsView : UserControl
             if (_currentPage > _totalPages && _totalPages > 0) _currentPage = _totalPages;
             if (_currentPage < 1) _currentPage = 1;
 
-            // Rows are ordered by date before Skip/Take so that each page is a fixed slice of the
-            // ordered rows.
+            // Rows are ordered by date, time and Id before Skip/Take so that each page is a fixed
+            // slice of the ordered rows.
             var pagedQuery = query
                 .AsNoTracking()
                 .OrderBy(e => e.EventDate)
+                .ThenBy(e => e.EventTime)
+                .ThenBy(e => e.Id)
                 .Skip((_currentPage - 1) * PageSize)
                 .Take(PageSize);
 
             var eventsList = await pagedQuery
                 .ToListAsync();
 
-            // Only the rows of this page are re-sorted by time within each date. The split into
-            // pages still follows date order alone.
+            // The rows of this page are sorted again by time within each date.
             var sortedList = eventsList
                 .OrderBy(e => e.EventDate)
                 .ThenBy(e => e.EventTime)
@@ -295,6 +296,8 @@ public partial class EventsView : UserControl
                 }
 
                 // 4. СОЗДАЁМ ЗАКАЗ
+                // Заказ, списание и статус записываются вместе или не записываются вовсе
+                using var transaction = await context.Database.BeginTransactionAsync();
                 var now = DateTime.Now;
                 var order = new Order
                 {
@@ -359,9 +362,10 @@ public partial class EventsView : UserControl
 
                 // 6. ОБНОВЛЯЕМ СТАТУС
                 eventItem.Status = "Completed";
-                // The status is saved last, in its own SaveChanges. If an earlier step throws, the
-                // event stays not completed even though the earlier saves are already stored.
+                // The status is saved last, in its own SaveChanges. If any step throws, the
+                // transaction is rolled back and nothing of the completion is stored.
                 await context.SaveChangesAsync();
+                await transaction.CommitAsync();
 
                 MessageBoxHelper.Show("MsgEventCompleted", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
                 // Reloads the list so the new status appears.
