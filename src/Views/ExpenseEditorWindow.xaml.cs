@@ -34,10 +34,20 @@ namespace RestaurantManager.Views
 
         private async void LoadCategories()
         {
-            var categories = await _dbContext.ExpenseCategories.OrderBy(c => c.Name).ToListAsync();
-            cmbCategory.ItemsSource = categories;
-            cmbCategory.DisplayMemberPath = "Name";
-            cmbCategory.SelectedValuePath = "Id";
+            try
+            {
+                var categories = await _dbContext.ExpenseCategories.OrderBy(c => c.Name).ToListAsync();
+                cmbCategory.ItemsSource = categories;
+                cmbCategory.DisplayMemberPath = "Name";
+                cmbCategory.SelectedValuePath = "Id";
+                // Категория расхода выбирается, когда список уже загружен
+                if (_editingExpense != null)
+                    cmbCategory.SelectedValue = _editingExpense.CategoryId;
+            }
+            catch (Exception ex)
+            {
+                MessageBoxHelper.ShowCustom($"Қате: {ex.Message}", "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
         }
 
         private void LoadExpenseData()
@@ -63,9 +73,10 @@ namespace RestaurantManager.Views
 
         private void Amount_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            // Only the first character of each text input is checked, so digits and "." pass
-            // through. Text typed this way is still validated by decimal.TryParse on save.
-            e.Handled = !char.IsDigit(e.Text, 0) && e.Text != ".";
+            // Only the first character of each text input is checked, so digits and the current
+            // culture's decimal separator pass through. Text typed this way is still validated by
+            // decimal.TryParse on save.
+            e.Handled = !char.IsDigit(e.Text, 0) && e.Text != System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
         }
 
         private void BrowseReceipt_Click(object sender, RoutedEventArgs e)
@@ -92,8 +103,7 @@ namespace RestaurantManager.Views
             }
 
             // Zero and negative amounts are rejected along with text that does not parse. The
-            // parse uses the current culture, so "12.50" only reads as twelve and a half where "."
-            // is the decimal separator.
+            // parse uses the current culture, the same separator the amount box lets through.
             if (!decimal.TryParse(txtAmount.Text, out decimal amount) || amount <= 0)
             {
                 MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgInvalidAmount", "Введите корректную сумму"), "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
