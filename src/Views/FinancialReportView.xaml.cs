@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -89,7 +90,7 @@ namespace RestaurantManager.Views
         {
             try
             {
-                MessageBoxHelper.ShowCustom(message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBoxHelper.ShowCustom(message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch { /* Молча игнорируем */ }
         }
@@ -144,15 +145,19 @@ namespace RestaurantManager.Views
             }
         }
 
+        // Загрузки отчёта идут по очереди: контекст не допускает двух запросов сразу
+        private readonly SemaphoreSlim _loadLock = new(1, 1);
+
         /// <summary>
         /// Loads totals, the chart, categories and recent expenses in that order on the shared
-        /// context. The steps run one after another because one EF Core context does not allow
-        /// concurrent queries.
+        /// context. The steps, and loads started while one is running, run one after another
+        /// because one EF Core context does not allow concurrent queries.
         /// </summary>
         private async Task LoadReport()
         {
             if (!_isLoaded || _dbContext == null) return;
 
+            await _loadLock.WaitAsync();
             try
             {
                 var data = await FinancialReportHelper.GetFinancialDataAsync(_dbContext, _startDate, _endDate);
@@ -177,6 +182,10 @@ namespace RestaurantManager.Views
             catch (Exception ex)
             {
                 ShowError("Ошибка загрузки отчёта: " + ex.Message);
+            }
+            finally
+            {
+                _loadLock.Release();
             }
         }
 
@@ -248,9 +257,9 @@ namespace RestaurantManager.Views
                     .GetExpensesByCategoryAsync(_dbContext, _startDate, _endDate);
                 lstCategories.ItemsSource = categories;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Тихо игнорируем
+                ShowError("Ошибка загрузки отчёта: " + ex.Message);
             }
         }
 
@@ -259,11 +268,11 @@ namespace RestaurantManager.Views
             try
             {
                 if (_dbContext == null || lstRecent == null) return;
-                // The filter compares full timestamps with midnight bounds, so expenses later than
-                // 00:00 on the end day fall outside the range.
+                // The end day is taken whole: the bound is midnight of the next day.
+                var nextDay = _endDate.AddDays(1);
                 var expenses = await _dbContext.Expenses
                     .Include(e => e.Category)
-                    .Where(e => e.ExpenseDate >= _startDate && e.ExpenseDate <= _endDate)
+                    .Where(e => e.ExpenseDate >= _startDate && e.ExpenseDate < nextDay)
                     .OrderByDescending(e => e.ExpenseDate)
                     .Take(10)
                     .ToListAsync();
@@ -278,9 +287,9 @@ namespace RestaurantManager.Views
                     Category = e.Category?.Name ?? "—"
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Тихо игнорируем
+                ShowError("Ошибка загрузки отчёта: " + ex.Message);
             }
         }
 
