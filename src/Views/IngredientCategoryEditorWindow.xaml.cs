@@ -12,8 +12,8 @@ namespace RestaurantManager.Views
     public partial class IngredientCategoryEditorWindow : Window
     {
         /// <summary>
-        /// The dialog uses its own context, so a category passed in from another context is not
-        /// tracked by it.
+        /// The dialog uses its own context, disposed in OnClosed; a category passed in from another
+        /// context is attached to it on save.
         /// </summary>
         private readonly AppDbContext _dbContext;
         private readonly IngredientCategory? _editingCategory;
@@ -68,12 +68,12 @@ namespace RestaurantManager.Views
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBoxHelper.ShowCustom(string.Format(MessageBoxHelper.GetResource("MsgSaveError", "Ошибка сохранения: {0}"), ex.Message), "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
             }
 
-            // Any failure of the duplicate check is swallowed above, and saving continues without
-            // it.
             try
             {
                 if (_isNew)
@@ -87,8 +87,9 @@ namespace RestaurantManager.Views
                 }
                 else if (_editingCategory != null)
                 {
-                    // The edited instance is not attached to this context, so SaveChanges may not
-                    // write the new name, while the caller's object already shows it.
+                    // The edited instance comes from another context, so it is attached here
+                    // first and the new name is written by SaveChanges.
+                    _dbContext.IngredientCategories.Attach(_editingCategory);
                     _editingCategory.Name = txtName.Text.Trim();
                 }
 
@@ -102,6 +103,12 @@ namespace RestaurantManager.Views
             {
                 MessageBoxHelper.ShowCustom(string.Format(MessageBoxHelper.GetResource("MsgSaveError", "Ошибка сохранения: {0}"), ex.Message), "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
             }
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            _dbContext.Dispose();
+            base.OnClosed(e);
         }
     }
 }
