@@ -41,7 +41,8 @@ namespace RestaurantManager.Views
                     {
                         _actualStock = 0;
                     }
-                    else if (decimal.TryParse(value, NumberStyles.Any, new System.Globalization.CultureInfo("ru-RU"), out decimal result))
+                    // A dot is read as the decimal comma, so "1.5" and "1,5" give the same count.
+                    else if (decimal.TryParse(value.Replace('.', ','), NumberStyles.Any, new System.Globalization.CultureInfo("ru-RU"), out decimal result))
                     {
                         _actualStock = result;
                     }

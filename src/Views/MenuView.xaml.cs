@@ -31,6 +31,8 @@ namespace RestaurantManager.Views
         /// LoadDishesForTab replaces it once the query returns.
         /// </summary>
         private Dictionary<int, ObservableCollection<Dish>> _tabDishes = new Dictionary<int, ObservableCollection<Dish>>();
+        // Перестройки вкладок идут по очереди: контекст не допускает двух запросов сразу
+        private readonly System.Threading.SemaphoreSlim _loadLock = new(1, 1);
 
         public MenuView()
         {
@@ -139,6 +141,7 @@ namespace RestaurantManager.Views
         /// </summary>
         private async void LoadCategories()
         {
+            await _loadLock.WaitAsync();
             try
             {
                 var categories = await _dbContext.Categories.OrderBy(c => c.Name).ToListAsync();
@@ -187,6 +190,10 @@ namespace RestaurantManager.Views
                 // Errors are shown rather than rethrown because this is async void; an escaping
                 // exception would reach the dispatcher.
                 MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            finally
+            {
+                _loadLock.Release();
             }
         }
 
@@ -486,38 +493,45 @@ namespace RestaurantManager.Views
                 return;
             }
             
-            var category = await _dbContext.Categories.FindAsync(categoryId.Value);
-            if (category == null)
+            try
             {
-                MessageBoxHelper.ShowCustom("Категория не найдена", "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-            
-            // A category holding dishes is refused, so deletion never leaves dishes pointing at a
-            // missing category.
-            var dishesCount = await _dbContext.Dishes.CountAsync(d => d.CategoryId == categoryId.Value);
-            if (dishesCount > 0)
-            {
-                MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgCategoryInUse", "Категория содержит блюда. Сначала удалите все блюда."), 
-                    "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-            
-            if (MessageBoxHelper.Ask("MsgConfirmDeleteCategory", "MsgConfirm"))
-            {
-                try
+                var category = await _dbContext.Categories.FindAsync(categoryId.Value);
+                if (category == null)
                 {
-                    // Category was loaded through the long-lived context, so it is already tracked
-                    // and Remove needs no attach.
-                    _dbContext.Categories.Remove(category);
-                    await _dbContext.SaveChangesAsync();
-                    LoadCategories();
-                    MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBoxHelper.ShowCustom("Категория не найдена", "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
                 }
-                catch (Exception ex)
+            
+                // A category holding dishes is refused, so deletion never leaves dishes pointing at a
+                // missing category.
+                var dishesCount = await _dbContext.Dishes.CountAsync(d => d.CategoryId == categoryId.Value);
+                if (dishesCount > 0)
                 {
-                    MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgCategoryInUse", "Категория содержит блюда. Сначала удалите все блюда."), 
+                        "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
                 }
+            
+                if (MessageBoxHelper.Ask("MsgConfirmDeleteCategory", "MsgConfirm"))
+                {
+                    try
+                    {
+                        // Category was loaded through the long-lived context, so it is already tracked
+                        // and Remove needs no attach.
+                        _dbContext.Categories.Remove(category);
+                        await _dbContext.SaveChangesAsync();
+                        LoadCategories();
+                        MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
 
