@@ -21,8 +21,8 @@ namespace RestaurantManager.Views
 
         /// <summary>
         /// async void so the constructor can start the load without awaiting; the window is already
-        /// shown with empty labels until the query finishes, and an exception here is not caught by
-        /// the caller.
+        /// shown with empty labels until the query finishes. A query error is shown here and closes
+        /// the window, because the caller cannot catch it.
         /// </summary>
         private async void LoadOrderDetails()
         {
@@ -30,10 +30,20 @@ namespace RestaurantManager.Views
             // Include chain, so nothing is lazily read after disposal.
             using var context = new AppDbContext();
 
-            var order = await context.Orders
-                .Include(o => o.OrderItems)
-                    .ThenInclude(oi => oi.Dish)
-                .FirstOrDefaultAsync(o => o.Id == _orderId);
+            Order? order;
+            try
+            {
+                order = await context.Orders
+                    .Include(o => o.OrderItems)
+                        .ThenInclude(oi => oi.Dish)
+                    .FirstOrDefaultAsync(o => o.Id == _orderId);
+            }
+            catch (System.Exception ex)
+            {
+                MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                Close();
+                return;
+            }
 
             if (order == null)
             {
