@@ -22,10 +22,12 @@ namespace RestaurantManager.Views
         {
             InitializeComponent();
             _dbContext = new AppDbContext();
-            _editingOrder = order;
+            // An edited order is loaded again in this window's context, so its edits are saved
+            // through it.
+            _editingOrder = order == null ? null : _dbContext.Orders.Find(order.Id);
             _orderItems = new ObservableCollection<OrderItemViewModel>();
 
-            Title = MessageBoxHelper.GetResource("TitleNewOrder", "Новый заказ");
+            Title = order == null ? MessageBoxHelper.GetResource("TitleNewOrder", "Новый заказ") : MessageBoxHelper.GetResource("BtnEdit", "Изменить");
 
             LoadSettings();
 
@@ -77,7 +79,7 @@ namespace RestaurantManager.Views
         /// <summary>
         /// The constructor does not await this, so the rates and service-charge percent stay 0
         /// until the settings query finishes. Each case updates its own field or label as it
-        /// arrives.
+        /// arrives, and the visibility and total are refreshed at the end.
         /// </summary>
         private async void LoadSettings()
         {
@@ -128,6 +130,8 @@ namespace RestaurantManager.Views
                 // is enabled in settings.
                 if (borderExtraServices != null)
                     borderExtraServices.Visibility = hasExtraServices ? Visibility.Visible : Visibility.Collapsed;
+                UpdateServiceChargeVisibility();
+                CalculateTotal();
             }
             catch (Exception ex)
             {
@@ -205,8 +209,8 @@ namespace RestaurantManager.Views
         {
             // Delivery and takeout are mutually exclusive. Checking one clears the other, and
             // clearing both means dine-in.
-            if (chkDelivery.IsChecked == true) chkTakeout.IsChecked = false;
-            else if (chkTakeout.IsChecked == true) chkDelivery.IsChecked = false;
+            if (sender == chkDelivery && chkDelivery.IsChecked == true) chkTakeout.IsChecked = false;
+            else if (sender == chkTakeout && chkTakeout.IsChecked == true) chkDelivery.IsChecked = false;
 
             UpdateOrderTypeFields();
             UpdateServiceChargeVisibility();
@@ -476,6 +480,10 @@ namespace RestaurantManager.Views
 
                     _editingOrder.ServiceChargePercent = _serviceChargePercent > 0 && !isNotDineIn ? _serviceChargePercent : (decimal?)null;
                     _editingOrder.ServiceChargeAmount = serviceChargeAmount > 0 ? serviceChargeAmount : (decimal?)null;
+
+                    // Строки заказа заменяются текущим списком блюд
+                    _dbContext.OrderItems.RemoveRange(await _dbContext.OrderItems.Where(oi => oi.OrderId == _editingOrder.Id).ToListAsync());
+                    _dbContext.OrderItems.AddRange(_orderItems.Select(i => new OrderItem { OrderId = _editingOrder.Id, DishId = i.DishId, Quantity = i.Quantity, Price = i.Price, Total = i.Total }));
                 }
 
                 await _dbContext.SaveChangesAsync();
