@@ -147,23 +147,30 @@ namespace RestaurantManager.Views
         private async void DeleteIngredient_Click(object sender, RoutedEventArgs e)
         {
             // Deletion goes straight to the database by row Id and does not wait for Save; a row
-            // added in this session has Id 0, finds nothing, and stays.
+            // added in this session has Id 0 and finds nothing there. Either way the row leaves
+            // the list, and the other rows keep their unsaved changes.
             if (dgRecipeItems.SelectedItem is RecipeItemViewModel selectedItem)
             {
                 if (MessageBoxHelper.Ask("MsgConfirmDelete", "MsgConfirm"))
                 {
-                    using var deleteContext = new AppDbContext();
-                    var itemToDelete = await deleteContext.RecipeItems.FindAsync(selectedItem.Id);
-                    if (itemToDelete != null)
+                    try
                     {
-                        deleteContext.RecipeItems.Remove(itemToDelete);
-                        await deleteContext.SaveChangesAsync();
-                    }
+                        using var deleteContext = new AppDbContext();
+                        var itemToDelete = await deleteContext.RecipeItems.FindAsync(selectedItem.Id);
+                        if (itemToDelete != null)
+                        {
+                            deleteContext.RecipeItems.Remove(itemToDelete);
+                            await deleteContext.SaveChangesAsync();
+                        }
 
-                    // Reloading from the database replaces the whole list, so unsaved additions
-                    // and edits are lost after a delete.
-                    LoadRecipe();
-                    MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
+                        _recipeItems.Remove(selectedItem);
+                        CalculateTotalCost();
+                        MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBoxHelper.ShowCustom("Ошибка сохранения: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
                 }
             }
             else
@@ -184,6 +191,8 @@ namespace RestaurantManager.Views
             try
             {
                 using var context = new AppDbContext();
+                // Рецепт и себестоимость блюда записываются вместе или не записываются вовсе
+                using var transaction = await context.Database.BeginTransactionAsync();
 
                 // Сохраняем в порядке: сначала рецепт, потом обновляем блюдо
                 var existingItems = await context.RecipeItems
@@ -203,8 +212,7 @@ namespace RestaurantManager.Views
                         Quantity = item.Quantity
                     });
                 }
-                // Each save here runs separately, so a failure after the delete leaves the dish
-                // with its old rows removed.
+                // A failure after the delete rolls the transaction back, so the old rows stay.
                 await context.SaveChangesAsync();
 
                 // Обновляем Cost блюда
@@ -216,6 +224,7 @@ namespace RestaurantManager.Views
                     dish.Cost = _recipeItems.Sum(r => r.Cost);
                     await context.SaveChangesAsync();
                 }
+                await transaction.CommitAsync();
 
                 MessageBoxHelper.Show("Рецепт сохранён!", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
                 DialogResult = true;
