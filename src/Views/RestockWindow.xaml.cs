@@ -121,7 +121,7 @@ namespace RestaurantManager.Views
             catch (Exception ex)
             {
                 // The error leaves the window open and the tracked edits still pending in the
-                // context.
+                // context; a retry reloads each ingredient first, so the quantity is added once.
                 MessageBoxHelper.ShowCustom($"Ошибка: {ex.Message}", "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }

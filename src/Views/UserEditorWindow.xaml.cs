@@ -16,8 +16,9 @@ namespace RestaurantManager.Views
         public UserEditorWindow(User? user)
         {
             InitializeComponent();
-            // The window owns this context for its lifetime. SettingsView hands over an untracked
-            // user, so the else branch of Save_Click marks it for update in this context.
+            // The window owns this context for its lifetime and disposes it in OnClosed.
+            // SettingsView hands over an untracked user, so the else branch of Save_Click marks it
+            // for update in this context.
             _dbContext = new AppDbContext();
             _editingUser = user;
             // A null user means create mode, which makes the password mandatory and enables the
@@ -59,6 +60,11 @@ namespace RestaurantManager.Views
 
             // When editing, an empty password means keep the current hash, so confirmation is only
             // compared when a new one is typed.
+            if (_isNew && string.IsNullOrWhiteSpace(txtPassword.Password))
+            {
+                MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgPasswordRequired", "Заполните все поля"), "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
             if (_isNew || !string.IsNullOrWhiteSpace(txtPassword.Password))
             {
                 if (txtPassword.Password != txtConfirmPassword.Password)
@@ -70,20 +76,19 @@ namespace RestaurantManager.Views
 
             try
             {
+                // The login is trimmed before the lookup so the check matches the value actually
+                // stored. An edited user's own row is skipped, so keeping the login is allowed.
+                var login = txtLogin.Text.Trim();
+                int editingUserId = _editingUser?.Id ?? 0;
+                var exists = await _dbContext.Users.AnyAsync(u => u.Login == login && u.Id != editingUserId);
+                if (exists)
+                {
+                    MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgLoginExists", "Такой логин уже существует"), "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
                 if (_isNew)
                 {
-                    // The login is trimmed before the lookup so the check matches the value
-                    // actually stored.
-                    var login = txtLogin.Text.Trim();
-                    // Only new users are checked for a taken login; renaming an existing user's
-                    // login skips this check.
-                    var exists = await _dbContext.Users.AnyAsync(u => u.Login == login);
-                    if (exists)
-                    {
-                        MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgLoginExists", "Такой логин уже существует"), "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
-                        return;
-                    }
-
                     var newUser = new User
                     {
                         FullName = txtFullName.Text.Trim(),
@@ -122,6 +127,12 @@ namespace RestaurantManager.Views
             {
                 MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
             }
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            _dbContext.Dispose();
+            base.OnClosed(e);
         }
     }
 }
