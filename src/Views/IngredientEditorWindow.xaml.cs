@@ -66,34 +66,45 @@ namespace RestaurantManager.Views
 
         /// <summary>
         /// Async void, so the constructor does not wait for it: the edit-mode category match that
-        /// follows it in the constructor may run before any items exist. The category is then left
-        /// unselected until this method fills the list.
+        /// follows it in the constructor may run before any items exist, so the edited
+        /// ingredient's category is selected here once the list is filled.
         /// </summary>
         private async void LoadCategories()
         {
             cmbCategory.Items.Clear();
-            var categories = await _dbContext.IngredientCategories.OrderBy(c => c.Name).ToListAsync();
-            foreach (var category in categories)
+            try
             {
-                cmbCategory.Items.Add(new ComboBoxItem { Content = category.Name, Tag = category.Id });
-            }
-            
-            if (_defaultCategoryId.HasValue)
-            {
-                foreach (ComboBoxItem item in cmbCategory.Items)
+                var categories = await _dbContext.IngredientCategories.OrderBy(c => c.Name).ToListAsync();
+                foreach (var category in categories)
                 {
-                    // When a default category is given but no item matches, the selection is left
-                    // empty rather than falling back to the first item.
-                    if (item.Tag?.ToString() == _defaultCategoryId.Value.ToString())
+                    cmbCategory.Items.Add(new ComboBoxItem { Content = category.Name, Tag = category.Id });
+                }
+            
+                if (_editingIngredient != null)
+                {
+                    cmbCategory.SelectedItem = cmbCategory.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Tag?.ToString() == _editingIngredient.CategoryId?.ToString());
+                }
+                else if (_defaultCategoryId.HasValue)
+                {
+                    foreach (ComboBoxItem item in cmbCategory.Items)
                     {
-                        cmbCategory.SelectedItem = item;
-                        break;
+                        // When a default category is given but no item matches, the selection is left
+                        // empty rather than falling back to the first item.
+                        if (item.Tag?.ToString() == _defaultCategoryId.Value.ToString())
+                        {
+                            cmbCategory.SelectedItem = item;
+                            break;
+                        }
                     }
                 }
+                else if (cmbCategory.Items.Count > 0)
+                {
+                    cmbCategory.SelectedIndex = 0;
+                }
             }
-            else if (cmbCategory.Items.Count > 0)
+            catch (Exception ex)
             {
-                cmbCategory.SelectedIndex = 0;
+                MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
 
@@ -137,48 +148,61 @@ namespace RestaurantManager.Views
             // "kg".
             var unit = (cmbUnit.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "kg";
 
-            Ingredient? ingredient;
-            if (_isNew)
+            try
             {
-                ingredient = new Ingredient
+                Ingredient? ingredient;
+                if (_isNew)
                 {
-                    Name = txtName.Text.Trim(),
-                    CategoryId = categoryId,
-                    Unit = unit,
-                    Stock = stock,
-                    MinStock = minStock,
-                    Price = price,
-                    ExpiryDate = dpExpiryDate.SelectedDate
-                };
-                _dbContext.Ingredients.Add(ingredient);
-                await _dbContext.SaveChangesAsync();
-            }
-            else
-            {
-                // The entity is reloaded through this window's own context instead of using the
-                // passed-in instance, so the caller's object is never attached or changed here.
-                ingredient = await _dbContext.Ingredients.FindAsync(_editingIngredient!.Id);
-                // Null means the row was removed after the window opened; the dialog stays open.
-                if (ingredient == null)
-                {
-                    MessageBoxHelper.ShowError("ErrorLoadIngredients");
-                    return;
+                    ingredient = new Ingredient
+                    {
+                        Name = txtName.Text.Trim(),
+                        CategoryId = categoryId,
+                        Unit = unit,
+                        Stock = stock,
+                        MinStock = minStock,
+                        Price = price,
+                        ExpiryDate = dpExpiryDate.SelectedDate
+                    };
+                    _dbContext.Ingredients.Add(ingredient);
+                    await _dbContext.SaveChangesAsync();
                 }
+                else
+                {
+                    // The entity is reloaded through this window's own context instead of using the
+                    // passed-in instance, so the caller's object is never attached or changed here.
+                    ingredient = await _dbContext.Ingredients.FindAsync(_editingIngredient!.Id);
+                    // Null means the row was removed after the window opened; the dialog stays open.
+                    if (ingredient == null)
+                    {
+                        MessageBoxHelper.ShowError("ErrorLoadIngredients");
+                        return;
+                    }
                 
-                ingredient.Name = txtName.Text.Trim();
-                ingredient.CategoryId = categoryId;
-                ingredient.Unit = unit;
-                ingredient.Stock = stock;
-                ingredient.MinStock = minStock;
-                ingredient.Price = price;
-                ingredient.ExpiryDate = dpExpiryDate.SelectedDate;
+                    ingredient.Name = txtName.Text.Trim();
+                    ingredient.CategoryId = categoryId;
+                    ingredient.Unit = unit;
+                    ingredient.Stock = stock;
+                    ingredient.MinStock = minStock;
+                    ingredient.Price = price;
+                    ingredient.ExpiryDate = dpExpiryDate.SelectedDate;
 
-                await _dbContext.SaveChangesAsync();
+                    await _dbContext.SaveChangesAsync();
+                }
+
+                // Setting DialogResult closes the window; true tells ShowDialog callers that the
+                // change was saved.
+                DialogResult = true;
             }
+            catch (Exception ex)
+            {
+                MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+        }
 
-            // Setting DialogResult closes the window; true tells ShowDialog callers that the
-            // change was saved.
-            DialogResult = true;
+        protected override void OnClosed(EventArgs e)
+        {
+            _dbContext.Dispose();
+            base.OnClosed(e);
         }
     }
 }
