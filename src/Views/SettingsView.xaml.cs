@@ -300,6 +300,8 @@ namespace RestaurantManager.Views
             try
             {
                 using var context = new AppDbContext();
+                // Обе записи идут в одной транзакции: при ошибке не удаляется ничего
+                using var transaction = await context.Database.BeginTransactionAsync();
                 
                 // Получаем количество для отчета
                 int ordersCount = await context.Orders.CountAsync();
@@ -327,9 +329,8 @@ namespace RestaurantManager.Views
 
                 // Сохраняем все изменения
                 await context.SaveChangesAsync();
+                await transaction.CommitAsync();
 
-                // If the second save fails, the item rows are already gone while orders and events
-                // remain.
                 MessageBoxHelper.Show(string.Format(MessageBoxHelper.GetResource("MsgOrdersDeleted", "✅ Удалено:\nЗаказов: {0}\nМероприятий: {1}\nПозиций заказов: {2}\nПозиций мероприятий: {3}"), 
                     ordersCount, eventsCount, orderItemsCount, eventItemsCount), "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
             }
