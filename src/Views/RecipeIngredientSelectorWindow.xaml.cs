@@ -12,9 +12,11 @@ namespace RestaurantManager.Views
     public partial class RecipeIngredientSelectorWindow : Window
     {
         /// <summary>
-        /// One context lives as long as the window and serves both loads and every category change.
+        /// One context lives as long as the window and serves both loads and every category change,
+        /// which take turns on it through _loadLock.
         /// </summary>
         private readonly AppDbContext _dbContext = new AppDbContext();
+        private readonly System.Threading.SemaphoreSlim _loadLock = new(1, 1);
         private List<Ingredient> _allIngredients = new();
         private List<IngredientCategory> _categories = new();
 
@@ -34,6 +36,7 @@ namespace RestaurantManager.Views
         /// </summary>
         private async void LoadCategories()
         {
+            await _loadLock.WaitAsync();
             try
             {
                 _categories = await _dbContext.IngredientCategories.ToListAsync();
@@ -50,6 +53,10 @@ namespace RestaurantManager.Views
                 }
             }
             catch (Exception) { }
+            finally
+            {
+                _loadLock.Release();
+            }
         }
 
         /// <summary>
@@ -57,6 +64,7 @@ namespace RestaurantManager.Views
         /// </summary>
         private async void LoadIngredients(int? categoryId = null)
         {
+            await _loadLock.WaitAsync();
             try
             {
                 if (cmbIngredient == null) return;
@@ -92,6 +100,10 @@ namespace RestaurantManager.Views
                 }
             }
             catch (Exception) { }
+            finally
+            {
+                _loadLock.Release();
+            }
         }
 
         private void Category_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -19,6 +19,8 @@ namespace RestaurantManager.Views
         private readonly AppDbContext _dbContext = new AppDbContext();
         private List<Ingredient> _allIngredients = new List<Ingredient>();
         private List<IngredientCategory> _categories = new List<IngredientCategory>();
+        // Загрузки идут по очереди: контекст не допускает двух запросов сразу
+        private readonly System.Threading.SemaphoreSlim _loadLock = new(1, 1);
 
         public Ingredient? SelectedIngredient { get; private set; }
         public decimal SelectedQuantity { get; private set; }
@@ -27,14 +29,15 @@ namespace RestaurantManager.Views
         public RestockIngredientSelectorWindow()
         {
             InitializeComponent();
-            // Both loads are async void and not awaited; the ingredient list can arrive before or
-            // after the categories.
+            // Both loads are async void and not awaited; they take turns on the context, categories
+            // first.
             LoadCategories();
             LoadIngredients();
         }
 
         private async void LoadCategories()
         {
+            await _loadLock.WaitAsync();
             try
             {
                 _categories = await _dbContext.IngredientCategories.ToListAsync();
@@ -49,13 +52,19 @@ namespace RestaurantManager.Views
                     cmbCategory.Items.Add(new ComboBoxItem { Content = cat.Name, Tag = cat.Id });
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            finally
+            {
+                _loadLock.Release();
             }
         }
 
         private async void LoadIngredients(int? categoryId = null)
         {
+            await _loadLock.WaitAsync();
             try
             {
                 // Selecting the default category can raise SelectionChanged while the XAML is
@@ -87,6 +96,10 @@ namespace RestaurantManager.Views
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                _loadLock.Release();
             }
         }
 
