@@ -15,6 +15,8 @@ namespace RestaurantManager.Views
     public partial class ExpensesView : UserControl
     {
         private readonly AppDbContext _dbContext;
+        // Запросы к общему контексту идут по очереди
+        private readonly System.Threading.SemaphoreSlim _loadLock = new(1, 1);
 
         public ExpensesView()
         {
@@ -60,6 +62,7 @@ namespace RestaurantManager.Views
         /// </summary>
         private async void LoadExpenses()
         {
+            await _loadLock.WaitAsync();
             try
             {
                 var expenses = await _dbContext.Expenses
@@ -78,6 +81,10 @@ namespace RestaurantManager.Views
             {
                 MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
             }
+            finally
+            {
+                _loadLock.Release();
+            }
         }
 
         private void UpdateStatistics(System.Collections.Generic.List<Expense> expenses)
@@ -95,6 +102,7 @@ namespace RestaurantManager.Views
 
         private async void ApplyFilter_Click(object sender, RoutedEventArgs e)
         {
+            await _loadLock.WaitAsync();
             try
             {
                 var query = _dbContext.Expenses.AsNoTracking().Include(e => e.Category).Include(e => e.CreatedUser).AsQueryable();
@@ -106,8 +114,8 @@ namespace RestaurantManager.Views
                 if (dpTo?.SelectedDate != null)
                     query = query.Where(e => e.ExpenseDate <= dpTo.SelectedDate.Value);
 
-                // The DbContext is shared, so a second click before this finishes can start a
-                // second query on the same context, which EF Core rejects.
+                // The DbContext is shared, so a second click waits on _loadLock until this query
+                // finishes.
                 var expenses = await query.OrderByDescending(e => e.ExpenseDate).ToListAsync();
                 dgExpenses.ItemsSource = expenses;
                 UpdateStatistics(expenses);
@@ -115,6 +123,10 @@ namespace RestaurantManager.Views
             catch (Exception ex)
             {
                 MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            finally
+            {
+                _loadLock.Release();
             }
         }
         #endregion
