@@ -73,27 +73,34 @@ namespace RestaurantManager.Views
             var selected = dgCategories.SelectedItem;
             if (selected is Category category)
             {
-                var dishCount = await _dbContext.Dishes.CountAsync(d => d.CategoryId == category.Id);
-                if (dishCount > 0)
+                try
                 {
-                    MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgCategoryInUse", "Категория используется в блюдах"), 
-                                         "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
-                    return;
-                }
+                    var dishCount = await _dbContext.Dishes.CountAsync(d => d.CategoryId == category.Id);
+                    if (dishCount > 0)
+                    {
+                        MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgCategoryInUse", "Категория используется в блюдах"), 
+                                             "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
+                        return;
+                    }
 
-                if (MessageBoxHelper.Ask("MsgConfirmDelete", "MsgConfirm"))
+                    if (MessageBoxHelper.Ask("MsgConfirmDelete", "MsgConfirm"))
+                    {
+                        try
+                        {
+                            _dbContext.Categories.Remove(category);
+                            await _dbContext.SaveChangesAsync();
+                            LoadCategories();
+                            MessageBoxHelper.Show("MsgSuccess", "MsgSuccess");
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", icon: MessageBoxImage.Information);
+                        }
+                    }
+                }
+                catch (Exception ex)
                 {
-                    try
-                    {
-                        _dbContext.Categories.Remove(category);
-                        await _dbContext.SaveChangesAsync();
-                        LoadCategories();
-                        MessageBoxHelper.Show("MsgSuccess", "MsgSuccess");
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", icon: MessageBoxImage.Information);
-                    }
+                    MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", icon: MessageBoxImage.Information);
                 }
             }
             else
