@@ -406,40 +406,47 @@ namespace RestaurantManager.Views
                 return;
             }
 
-            var category = await _dbContext.IngredientCategories.FindAsync(categoryId.Value);
-            if (category == null)
+            try
             {
-                MessageBoxHelper.ShowCustom("Категория не найдена", "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-
-            // The delete is blocked while the category still holds products. The count runs
-            // against the database, not the tab cache, so products that have not been loaded yet
-            // are counted too.
-            var ingredientsCount = await _dbContext.Ingredients.CountAsync(i => i.CategoryId == categoryId.Value);
-            if (ingredientsCount > 0)
-            {
-                MessageBoxHelper.ShowCustom(
-                    MessageBoxHelper.GetResource("MsgCategoryInUse", "Категория содержит продукты. Сначала удалите все продукты."),
-                    "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-
-            if (MessageBoxHelper.Ask("MsgConfirmDeleteCategory", "MsgConfirm"))
-            {
-                try
+                var category = await _dbContext.IngredientCategories.FindAsync(categoryId.Value);
+                if (category == null)
                 {
-                    // The category entity comes from the long-lived _dbContext, so the remove and
-                    // save go through that same context that is tracking it.
-                    _dbContext.IngredientCategories.Remove(category);
-                    await _dbContext.SaveChangesAsync();
-                    LoadCategories();
-                    MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBoxHelper.ShowCustom("Категория не найдена", "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
                 }
-                catch (Exception ex)
+
+                // The delete is blocked while the category still holds products. The count runs
+                // against the database, not the tab cache, so products that have not been loaded yet
+                // are counted too.
+                var ingredientsCount = await _dbContext.Ingredients.CountAsync(i => i.CategoryId == categoryId.Value);
+                if (ingredientsCount > 0)
                 {
-                    MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBoxHelper.ShowCustom(
+                        MessageBoxHelper.GetResource("MsgCategoryInUse", "Категория содержит продукты. Сначала удалите все продукты."),
+                        "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
                 }
+
+                if (MessageBoxHelper.Ask("MsgConfirmDeleteCategory", "MsgConfirm"))
+                {
+                    try
+                    {
+                        // The category entity comes from the long-lived _dbContext, so the remove and
+                        // save go through that same context that is tracking it.
+                        _dbContext.IngredientCategories.Remove(category);
+                        await _dbContext.SaveChangesAsync();
+                        LoadCategories();
+                        MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }
 

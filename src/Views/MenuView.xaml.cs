@@ -573,17 +573,25 @@ namespace RestaurantManager.Views
             var dataGrid = GetCurrentDataGrid();
             if (dataGrid != null && dataGrid.SelectedItem is Dish selectedDish)
             {
-                using (var context = new AppDbContext())
+                try
                 {
-                    // Dishes that appear in any order item are refused, so order history never
-                    // loses its dish.
-                    var orderItemsCount = await context.OrderItems.CountAsync(oi => oi.DishId == selectedDish.Id);
-                    if (orderItemsCount > 0)
+                    using (var context = new AppDbContext())
                     {
-                        MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgDishInUse", "Блюдо используется в заказах"), 
-                            "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
-                        return;
+                        // Dishes that appear in any order item are refused, so order history never
+                        // loses its dish.
+                        var orderItemsCount = await context.OrderItems.CountAsync(oi => oi.DishId == selectedDish.Id);
+                        if (orderItemsCount > 0)
+                        {
+                            MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgDishInUse", "Блюдо используется в заказах"), 
+                                "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
+                            return;
+                        }
                     }
+                }
+                catch (Exception ex)
+                {
+                    MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
                 }
                 
                 // The order check and the delete use separate contexts, so an order added between
@@ -623,23 +631,30 @@ namespace RestaurantManager.Views
             var dataGrid = GetCurrentDataGrid();
             if (dataGrid != null && dataGrid.SelectedItem is Dish selectedDish)
             {
-                using (var context = new AppDbContext())
+                try
                 {
-                    // The dish is reread so the recipe window gets current data with its category
-                    // rather than the possibly stale grid row.
-                    var dishToUpdate = await context.Dishes.AsNoTracking().Include(d => d.Category).FirstOrDefaultAsync(d => d.Id == selectedDish.Id);
-                    if (dishToUpdate != null)
+                    using (var context = new AppDbContext())
                     {
-                        var window = new RecipeEditorWindow(dishToUpdate);
-                        if (window.ShowDialog() == true)
+                        // The dish is reread so the recipe window gets current data with its category
+                        // rather than the possibly stale grid row.
+                        var dishToUpdate = await context.Dishes.AsNoTracking().Include(d => d.Category).FirstOrDefaultAsync(d => d.Id == selectedDish.Id);
+                        if (dishToUpdate != null)
                         {
-                            // Waits 200 ms before reloading so that cost changes from the recipe
-                            // window are read back.
-                            await Task.Delay(200);
-                            RefreshCurrentTab();
-                            MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
+                            var window = new RecipeEditorWindow(dishToUpdate);
+                            if (window.ShowDialog() == true)
+                            {
+                                // Waits 200 ms before reloading so that cost changes from the recipe
+                                // window are read back.
+                                await Task.Delay(200);
+                                RefreshCurrentTab();
+                                MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
+                            }
                         }
                     }
+                }
+                catch (Exception ex)
+                {
+                    MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
             else

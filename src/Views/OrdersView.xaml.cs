@@ -238,7 +238,16 @@ namespace RestaurantManager.Views
                 }
 
                 // 3. Проверяем наличие ингредиентов
-                var hasIngredients = await CheckIngredientsAsync(selected);
+                bool hasIngredients;
+                try
+                {
+                    hasIngredients = await CheckIngredientsAsync(selected);
+                }
+                catch (Exception ex)
+                {
+                    MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
                 if (!hasIngredients)
                 {
                     MessageBoxHelper.ShowCustom(MessageBoxHelper.GetResource("MsgNotEnoughIngredients", "Недостаточно ингредиентов на складе"),

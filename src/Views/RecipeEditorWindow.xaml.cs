@@ -37,33 +37,40 @@ namespace RestaurantManager.Views
         /// </summary>
         private async void LoadRecipe()
         {
-            using var readContext = new AppDbContext();
-            var items = await readContext.RecipeItems
-                .AsNoTracking()
-                .Include(r => r.Ingredient)
-                .Where(r => r.DishId == _dishId)
-                .ToListAsync();
-
-            _recipeItems.Clear();
-
-            foreach (var item in items)
+            try
             {
-                _recipeItems.Add(new RecipeItemViewModel
-                {
-                    Id = item.Id,
-                    IngredientId = item.IngredientId,
-                    IngredientName = item.Ingredient?.Name ?? "",
-                    Quantity = item.Quantity,
-                    Unit = item.Ingredient?.Unit ?? "",
-                    Cost = item.Quantity * (item.Ingredient?.Price ?? 0)
-                });
-            }
+                using var readContext = new AppDbContext();
+                var items = await readContext.RecipeItems
+                    .AsNoTracking()
+                    .Include(r => r.Ingredient)
+                    .Where(r => r.DishId == _dishId)
+                    .ToListAsync();
 
-            // Resetting ItemsSource forces the grid to redraw rows whose properties changed, since
-            // the view model raises no change notifications.
-            dgRecipeItems.ItemsSource = null;
-            dgRecipeItems.ItemsSource = _recipeItems;
-            CalculateTotalCost();
+                _recipeItems.Clear();
+
+                foreach (var item in items)
+                {
+                    _recipeItems.Add(new RecipeItemViewModel
+                    {
+                        Id = item.Id,
+                        IngredientId = item.IngredientId,
+                        IngredientName = item.Ingredient?.Name ?? "",
+                        Quantity = item.Quantity,
+                        Unit = item.Ingredient?.Unit ?? "",
+                        Cost = item.Quantity * (item.Ingredient?.Price ?? 0)
+                    });
+                }
+
+                // Resetting ItemsSource forces the grid to redraw rows whose properties changed, since
+                // the view model raises no change notifications.
+                dgRecipeItems.ItemsSource = null;
+                dgRecipeItems.ItemsSource = _recipeItems;
+                CalculateTotalCost();
+            }
+            catch (Exception ex)
+            {
+                MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
         }
 
         /// <summary>
