@@ -76,8 +76,8 @@ namespace RestaurantManager.Views
         {
             try
             {
-                DateTime nextYear = DateTime.Now.AddDays(30);
-                var message = Uri.EscapeDataString($"Прошу продлить подписку до {nextYear:dd.MM.yyyy}\n\n" +
+                DateTime renewalDate = DateTime.Now.AddDays(30);
+                var message = Uri.EscapeDataString($"Прошу продлить подписку до {renewalDate:dd.MM.yyyy}\n\n" +
                     $"ID компьютера: {_fullMachineId}");
                 var whatsappUrl = $"https://wa.me/10000000000?text={message}";
 

@@ -175,7 +175,7 @@ namespace RestaurantManager.Views
                         dish.Name = txtName.Text.Trim();
                         dish.CategoryId = categoryId;
                         dish.Price = price;
-                        dish.Cost = decimal.TryParse(txtCost.Text, out decimal cost2) ? cost2 : 0;
+                        dish.Cost = decimal.TryParse(txtCost.Text, out decimal cost) ? cost : 0;
                         dish.PortionWeight = weight;
                         dish.IsActive = chkActive.IsChecked ?? true;
                     }

@@ -201,9 +201,9 @@ public partial class EventsView : UserControl
 
     private void Event_DoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        if (dgEvents?.SelectedItem is Event eventItem)
+        if (dgEvents?.SelectedItem is Event evnt)
         {
-            var editor = new EventEditorWindow(eventItem);
+            var editor = new EventEditorWindow(evnt);
             if (editor.ShowDialog() == true)
             {
                 LoadEvents();
@@ -227,21 +227,21 @@ public partial class EventsView : UserControl
             try
             {
                 using var context = new AppDbContext();
-                var eventItem = await context.Events
+                var evnt = await context.Events
                     .Include(e => e.EventItems)
                         .ThenInclude(ei => ei.Dish)
                             .ThenInclude(d => d.RecipeItems)
                                 .ThenInclude(ri => ri.Ingredient)
                     .FirstOrDefaultAsync(e => e.Id == eventId);
                 
-                if (eventItem == null)
+                if (evnt == null)
                 {
                     MessageBoxHelper.ShowCustom("Событие не найдено", "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
                 // This stops a second order and a second stock deduction for the same event.
-                if (eventItem.Status == "Completed")
+                if (evnt.Status == "Completed")
                 {
                     MessageBoxHelper.ShowCustom("Событие уже завершено", "MsgWarning", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
@@ -251,7 +251,7 @@ public partial class EventsView : UserControl
                 var ingredientsNeeded = new Dictionary<int, decimal>();
                 // Quantities are summed per ingredient across all dishes. For example, two dishes
                 // that each use 0.2 of an ingredient, ordered 10 times each, need 4 in total.
-                foreach (var item in eventItem.EventItems)
+                foreach (var item in evnt.EventItems)
                 {
                     if (item.Dish?.RecipeItems != null)
                     {
@@ -302,10 +302,10 @@ public partial class EventsView : UserControl
                 var order = new Order
                 {
                     UserId = App.CurrentUser?.Id,
-                    OrderNumber = $"EVT-{eventItem.Id:D4}",
-                    TableNumber = eventItem.TableNumber,
+                    OrderNumber = $"EVT-{evnt.Id:D4}",
+                    TableNumber = evnt.TableNumber,
                     WaiterName = MessageBoxHelper.GetResource("OrderFromEvent", "📅 Мероприятие"),
-                    TotalAmount = eventItem.EstimatedTotal,
+                    TotalAmount = evnt.EstimatedTotal,
                     Status = "Completed",
                     CreatedAt = now,
                     CompletedAt = now,
@@ -320,7 +320,7 @@ public partial class EventsView : UserControl
                 // This first save gives the order its Id, which the OrderItems need as OrderId.
                 await context.SaveChangesAsync();
 
-                foreach (var item in eventItem.EventItems)
+                foreach (var item in evnt.EventItems)
                 {
                     if (item.Dish != null)
                     {
@@ -338,7 +338,7 @@ public partial class EventsView : UserControl
                 await context.SaveChangesAsync();
 
                 // 5. СПИСАНИЕ ИНГРЕДИЕНТОВ
-                foreach (var item in eventItem.EventItems)
+                foreach (var item in evnt.EventItems)
                 {
                     if (item.Dish?.RecipeItems != null)
                     {
@@ -361,7 +361,7 @@ public partial class EventsView : UserControl
                 await context.SaveChangesAsync();
 
                 // 6. ОБНОВЛЯЕМ СТАТУС
-                eventItem.Status = "Completed";
+                evnt.Status = "Completed";
                 // The status is saved last, in its own SaveChanges. If any step throws, the
                 // transaction is rolled back and nothing of the completion is stored.
                 await context.SaveChangesAsync();
@@ -380,10 +380,10 @@ public partial class EventsView : UserControl
 
     private void ShowIngredients_Click(object sender, RoutedEventArgs e)
     {
-        if (dgEvents?.SelectedItem is Event eventItem)
+        if (dgEvents?.SelectedItem is Event evnt)
         {
             // The ingredients window works from the selected event's Id only.
-            var window = new EventIngredientsWindow(eventItem.Id);
+            var window = new EventIngredientsWindow(evnt.Id);
             window.ShowDialog();
         }
         else

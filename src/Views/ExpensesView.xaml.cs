@@ -256,7 +256,7 @@ namespace RestaurantManager.Views
                     worksheet.Row(1).Style.Font.FontColor = XLColor.White;
 
                     // ИТОГО
-                    var total = expenses.Sum(by => by.Amount);
+                    var total = expenses.Sum(e => e.Amount);
                     worksheet.Cell(row, 5).Value = "ИТОГО:";
                     worksheet.Cell(row, 5).Style.Font.Bold = true;
                     worksheet.Cell(row, 6).Value = total;

@@ -491,8 +491,8 @@ namespace RestaurantManager.Views
                 // The delete is blocked while any recipe item still references the ingredient. The
                 // check runs before the confirmation, so the user is never asked about a delete
                 // that would be refused.
-                var isInRecipes = await _dbContext.RecipeItems.CountAsync(r => r.IngredientId == selected.Id);
-                if (isInRecipes > 0)
+                var recipeItemsCount = await _dbContext.RecipeItems.CountAsync(r => r.IngredientId == selected.Id);
+                if (recipeItemsCount > 0)
                 {
                     MessageBoxHelper.ShowCustom(
                         MessageBoxHelper.GetResource("MsgIngredientInUse", "Ингредиент используется в рецептах"),

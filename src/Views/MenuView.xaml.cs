@@ -637,10 +637,10 @@ namespace RestaurantManager.Views
                     {
                         // The dish is reread so the recipe window gets current data with its category
                         // rather than the possibly stale grid row.
-                        var dishToUpdate = await context.Dishes.AsNoTracking().Include(d => d.Category).FirstOrDefaultAsync(d => d.Id == selectedDish.Id);
-                        if (dishToUpdate != null)
+                        var dish = await context.Dishes.AsNoTracking().Include(d => d.Category).FirstOrDefaultAsync(d => d.Id == selectedDish.Id);
+                        if (dish != null)
                         {
-                            var window = new RecipeEditorWindow(dishToUpdate);
+                            var window = new RecipeEditorWindow(dish);
                             if (window.ShowDialog() == true)
                             {
                                 // Waits 200 ms before reloading so that cost changes from the recipe

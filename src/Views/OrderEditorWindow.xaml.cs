@@ -105,7 +105,7 @@ namespace RestaurantManager.Views
                             // Totals are always priced at this configured rate. A VIP price stored
                             // on an edited order is shown in the text box but is then replaced
                             // here and never used in the calculation.
-                            _vipRoomUnitPrice = decimal.TryParse(setting.Value, out decimal p1) ? p1 : 0;
+                            _vipRoomUnitPrice = decimal.TryParse(setting.Value, out decimal vipRoomPrice) ? vipRoomPrice : 0;
                             if (txtVipPrice != null) txtVipPrice.Text = _vipRoomUnitPrice.ToString();
                             break;
                         case "HasKaraoke":
@@ -116,11 +116,11 @@ namespace RestaurantManager.Views
                             }
                             break;
                         case "KaraokePrice":
-                            _karaokeUnitPrice = decimal.TryParse(setting.Value, out decimal p2) ? p2 : 0;
+                            _karaokeUnitPrice = decimal.TryParse(setting.Value, out decimal karaokePrice) ? karaokePrice : 0;
                             if (txtKaraokePrice != null) txtKaraokePrice.Text = _karaokeUnitPrice.ToString();
                             break;
                         case "ServiceChargePercent":
-                            _serviceChargePercent = decimal.TryParse(setting.Value, out decimal p3) ? p3 : 0;
+                            _serviceChargePercent = decimal.TryParse(setting.Value, out decimal serviceChargePercent) ? serviceChargePercent : 0;
                             UpdateServiceChargeLabel();
                             break;
                     }
@@ -417,10 +417,10 @@ namespace RestaurantManager.Views
                 // This repeats the calculation in CalculateTotal so the saved total does not
                 // depend on label text. The two must stay in step, or the stored total will differ
                 // from the one shown.
-                if (chkVipRoom.IsChecked == true && int.TryParse(txtVipHours.Text, out int vipH) && vipH > 0)
-                    extraTotal += vipH * _vipRoomUnitPrice;
-                if (chkKaraoke.IsChecked == true && int.TryParse(txtKaraokeHours.Text, out int karH) && karH > 0)
-                    extraTotal += karH * _karaokeUnitPrice;
+                if (chkVipRoom.IsChecked == true && int.TryParse(txtVipHours.Text, out int vipHours) && vipHours > 0)
+                    extraTotal += vipHours * _vipRoomUnitPrice;
+                if (chkKaraoke.IsChecked == true && int.TryParse(txtKaraokeHours.Text, out int karaokeHours) && karaokeHours > 0)
+                    extraTotal += karaokeHours * _karaokeUnitPrice;
 
                 decimal serviceChargeAmount = 0;
                 bool isNotDineIn = (chkDelivery.IsChecked == true || chkTakeout.IsChecked == true);
