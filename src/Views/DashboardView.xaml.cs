@@ -194,7 +194,7 @@ namespace RestaurantManager.Views
                     .Where(o => o.CreatedAt.Date == today && o.Status != "Cancelled")
                     .ToListAsync();
 
-                double salesSum = ordersToday.AsEnumerable().Sum(o => (double)o.TotalAmount);
+                double salesSum = ordersToday.Sum(o => (double)o.TotalAmount);
                 int ordersCount = ordersToday.Count;
                 // Guards against dividing by zero on a day with no orders. For example, 3 orders
                 // totalling 4500 give an average check of 1500.00.
@@ -246,7 +246,7 @@ namespace RestaurantManager.Views
                     var dayOrders = await context.Orders
                         .Where(o => o.CreatedAt.Date == day.Date && o.Status != "Cancelled")
                         .ToListAsync();
-                    double daySum = dayOrders.AsEnumerable().Sum(o => (double)o.TotalAmount);
+                    double daySum = dayOrders.Sum(o => (double)o.TotalAmount);
                             
                     salesValues.Add(daySum);
                     labels.Add(day.ToString("dd.MM"));

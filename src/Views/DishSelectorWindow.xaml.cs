@@ -76,8 +76,7 @@ namespace RestaurantManager.Views
             {
                 var query = _dbContext.Dishes
                     .Include(d => d.Category)
-                    .Where(d => d.IsActive)
-                    .AsQueryable();
+                    .Where(d => d.IsActive);
 
                 if (categoryId.HasValue)
                     query = query.Where(d => d.CategoryId == categoryId.Value);

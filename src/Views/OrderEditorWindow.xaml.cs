@@ -439,20 +439,20 @@ namespace RestaurantManager.Views
                     var order = new Order
                     {
                         OrderNumber = lblOrderNumber.Text ?? DateTime.Now.ToString("yyyyMMdd-HHmmss"),
-                        TableNumber = string.IsNullOrWhiteSpace(txtTableNumber.Text) ? null : int.TryParse(txtTableNumber.Text, out int t) ? t : (int?)null,
+                        TableNumber = string.IsNullOrWhiteSpace(txtTableNumber.Text) ? null : int.TryParse(txtTableNumber.Text, out int t) ? t : null,
                         WaiterName = waiterName,
                         TotalAmount = grandTotal,
                         Status = "New",
                         CreatedAt = DateTime.Now,
                         UserId = 1,
                         HasVipRoom = chkVipRoom.IsChecked == true,
-                        VipRoomHours = chkVipRoom.IsChecked == true && int.TryParse(txtVipHours.Text, out int vh) && vh > 0 ? vh : (int?)null,
-                        VipRoomPrice = chkVipRoom.IsChecked == true ? _vipRoomUnitPrice : (decimal?)null,
+                        VipRoomHours = chkVipRoom.IsChecked == true && int.TryParse(txtVipHours.Text, out int vh) && vh > 0 ? vh : null,
+                        VipRoomPrice = chkVipRoom.IsChecked == true ? _vipRoomUnitPrice : null,
                         HasKaraoke = chkKaraoke.IsChecked == true,
-                        KaraokeHours = chkKaraoke.IsChecked == true && int.TryParse(txtKaraokeHours.Text, out int kh) && kh > 0 ? kh : (int?)null,
-                        KaraokePrice = chkKaraoke.IsChecked == true ? _karaokeUnitPrice : (decimal?)null,
-                        ServiceChargePercent = _serviceChargePercent > 0 && !isNotDineIn ? _serviceChargePercent : (decimal?)null,
-                        ServiceChargeAmount = serviceChargeAmount > 0 ? serviceChargeAmount : (decimal?)null,
+                        KaraokeHours = chkKaraoke.IsChecked == true && int.TryParse(txtKaraokeHours.Text, out int kh) && kh > 0 ? kh : null,
+                        KaraokePrice = chkKaraoke.IsChecked == true ? _karaokeUnitPrice : null,
+                        ServiceChargePercent = _serviceChargePercent > 0 && !isNotDineIn ? _serviceChargePercent : null,
+                        ServiceChargeAmount = serviceChargeAmount > 0 ? serviceChargeAmount : null,
                         OrderItems = _orderItems?.Select(i => new OrderItem
                         {
                             DishId = i.DishId,
@@ -466,20 +466,20 @@ namespace RestaurantManager.Views
                 else
                 {
                     // A table number that is blank or not a whole number is saved as null.
-                    _editingOrder.TableNumber = string.IsNullOrWhiteSpace(txtTableNumber.Text) ? null : int.TryParse(txtTableNumber.Text, out int t) ? t : (int?)null;
+                    _editingOrder.TableNumber = string.IsNullOrWhiteSpace(txtTableNumber.Text) ? null : int.TryParse(txtTableNumber.Text, out int t) ? t : null;
                     _editingOrder.WaiterName = waiterName;
                     _editingOrder.TotalAmount = grandTotal;
 
                     _editingOrder.HasVipRoom = chkVipRoom.IsChecked == true;
-                    _editingOrder.VipRoomHours = chkVipRoom.IsChecked == true && int.TryParse(txtVipHours.Text, out int vh) && vh > 0 ? vh : (int?)null;
-                    _editingOrder.VipRoomPrice = chkVipRoom.IsChecked == true ? _vipRoomUnitPrice : (decimal?)null;
+                    _editingOrder.VipRoomHours = chkVipRoom.IsChecked == true && int.TryParse(txtVipHours.Text, out int vh) && vh > 0 ? vh : null;
+                    _editingOrder.VipRoomPrice = chkVipRoom.IsChecked == true ? _vipRoomUnitPrice : null;
 
                     _editingOrder.HasKaraoke = chkKaraoke.IsChecked == true;
-                    _editingOrder.KaraokeHours = chkKaraoke.IsChecked == true && int.TryParse(txtKaraokeHours.Text, out int kh) && kh > 0 ? kh : (int?)null;
-                    _editingOrder.KaraokePrice = chkKaraoke.IsChecked == true ? _karaokeUnitPrice : (decimal?)null;
+                    _editingOrder.KaraokeHours = chkKaraoke.IsChecked == true && int.TryParse(txtKaraokeHours.Text, out int kh) && kh > 0 ? kh : null;
+                    _editingOrder.KaraokePrice = chkKaraoke.IsChecked == true ? _karaokeUnitPrice : null;
 
-                    _editingOrder.ServiceChargePercent = _serviceChargePercent > 0 && !isNotDineIn ? _serviceChargePercent : (decimal?)null;
-                    _editingOrder.ServiceChargeAmount = serviceChargeAmount > 0 ? serviceChargeAmount : (decimal?)null;
+                    _editingOrder.ServiceChargePercent = _serviceChargePercent > 0 && !isNotDineIn ? _serviceChargePercent : null;
+                    _editingOrder.ServiceChargeAmount = serviceChargeAmount > 0 ? serviceChargeAmount : null;
 
                     // Строки заказа заменяются текущим списком блюд
                     _dbContext.OrderItems.RemoveRange(await _dbContext.OrderItems.Where(oi => oi.OrderId == _editingOrder.Id).ToListAsync());
