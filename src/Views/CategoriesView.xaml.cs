@@ -26,11 +26,10 @@ namespace RestaurantManager.Views
         {
             try
             {
-                var list = await _dbContext.Categories
+                _categoriesList = await _dbContext.Categories
                     .OrderBy(c => c.Name)
                     .ToListAsync();
 
-                _categoriesList = list;
                 dgCategories.ItemsSource = _categoriesList;
             }
             catch (Exception ex)
@@ -70,8 +69,7 @@ namespace RestaurantManager.Views
 
         private async void DeleteCategory_Click(object sender, RoutedEventArgs e)
         {
-            var selected = dgCategories.SelectedItem;
-            if (selected is Category category)
+            if (dgCategories.SelectedItem is Category category)
             {
                 try
                 {

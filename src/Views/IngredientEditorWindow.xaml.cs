@@ -15,7 +15,6 @@ namespace RestaurantManager.Views
         private readonly Ingredient? _editingIngredient;
         private readonly int? _defaultCategoryId;
         private readonly bool _isNew;
-        private readonly int? _editingIngredientId;
 
         /// <summary>
         /// A null ingredient means add mode; categoryId only preselects a category for that case.
@@ -25,7 +24,6 @@ namespace RestaurantManager.Views
             InitializeComponent();
             _dbContext = new AppDbContext();
             _editingIngredient = ingredient;
-            _editingIngredientId = ingredient?.Id;
             _defaultCategoryId = categoryId;
             _isNew = ingredient == null;
 

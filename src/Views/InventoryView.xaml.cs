@@ -314,8 +314,7 @@ namespace RestaurantManager.Views
                 using var context = new AppDbContext();
                 if (categoryId == 0)
                 {
-                    var allIngredients = await context.Ingredients.AsNoTracking().Include(i => i.Category).OrderBy(i => i.Name).ToListAsync();
-                    _allIngredientsCache = allIngredients;
+                    _allIngredientsCache = await context.Ingredients.AsNoTracking().Include(i => i.Category).OrderBy(i => i.Name).ToListAsync();
                     _tabIngredients[categoryId] = new ObservableCollection<Ingredient>(_allIngredientsCache);
                 }
                 else

@@ -11,16 +11,9 @@ namespace RestaurantManager.Views
 {
     public partial class LoginWindow : Window
     {
-        /// <summary>
-        /// Created but never read by the methods shown; each query opens its own short-lived
-        /// context instead.
-        /// </summary>
-        private readonly AppDbContext _dbContext;
-
         public LoginWindow()
         {
             InitializeComponent();
-            _dbContext = new AppDbContext();
             LoadLanguage();
             LoadUsers();
         }

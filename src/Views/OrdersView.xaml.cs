@@ -161,8 +161,7 @@ namespace RestaurantManager.Views
                 }
 
                 // Расчёт количества страниц
-                int totalCountValue = await query.CountAsync();
-                _totalCount = totalCountValue;
+                _totalCount = await query.CountAsync();
                 // Ceiling rounds a partial last page up: 26 orders at 25 per page give 2 pages, 25
                 // give 1. With no orders it yields 0, so the clamp below must not pull the page to
                 // 0.

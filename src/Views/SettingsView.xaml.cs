@@ -14,17 +14,11 @@ namespace RestaurantManager.Views
 {
     public partial class SettingsView : System.Windows.Controls.UserControl
     {
-        /// <summary>
-        /// Opened in the constructor and never disposed here; each load and save method creates its
-        /// own short-lived context, so no query in this view goes through this field.
-        /// </summary>
-        private readonly AppDbContext _dbContext;
         private ObservableCollection<User> _usersCollection;
 
         public SettingsView()
         {
             InitializeComponent();
-            _dbContext = new AppDbContext();
             // The static event keeps a reference to this view, so the handler is removed again in
             // Unloaded to let the view be collected.
             LanguageManager.OnLanguageChanged += UpdateLanguage;
