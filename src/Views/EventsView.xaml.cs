@@ -177,7 +177,7 @@ public partial class EventsView : UserControl
     private void Filter_Changed(object sender, RoutedEventArgs e)
     {
         // A new filter can give fewer pages, so paging restarts from the first page.
-        _currentPage = 1;  // ← Обязательно!
+        _currentPage = 1;
         LoadEvents();
     }
 

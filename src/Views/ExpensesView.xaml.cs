@@ -242,7 +242,7 @@ namespace RestaurantManager.Views
                         worksheet.Cell(row, 5).Value = expense.PaymentMethod ?? "";
                         // The amount goes in as a number, not text, so the spreadsheet can sum and
                         // format it.
-                        worksheet.Cell(row, 6).Value = expense.Amount; // decimal — ЭТО ВАЖНО
+                        worksheet.Cell(row, 6).Value = expense.Amount;
                         worksheet.Cell(row, 7).Value = expense.CreatedUser?.FullName ?? "";
                         row++;
                     }

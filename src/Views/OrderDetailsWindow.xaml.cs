@@ -60,7 +60,7 @@ namespace RestaurantManager.Views
             lblStatus.Text = order.Status;
             lblTotal.Text = $"{order.TotalAmount:F2} ₸";
 
-            // ⬅️ КАБИНКА
+            // Кабинка
             if (order.HasVipRoom)
             {
                 // Charge rules: hours × price when both are set, price alone when hours are
@@ -87,7 +87,7 @@ namespace RestaurantManager.Views
                 }
 
                 lblVipRoom.Text = vipText;
-                lblVipRoom.Foreground = System.Windows.Media.Brushes.White; // ⬅️ БЕЛЫЙ ЦВЕТ
+                lblVipRoom.Foreground = System.Windows.Media.Brushes.White;
             }
             else
             {
@@ -95,7 +95,7 @@ namespace RestaurantManager.Views
                 lblVipRoom.Foreground = System.Windows.Media.Brushes.Gray;
             }
 
-            // ⬅️ КАРАОКЕ
+            // Караоке
             if (order.HasKaraoke)
             {
                 // Same charge rules as the private room: 2 h at 1500 gives 3000.00 ₸, price alone
@@ -121,7 +121,7 @@ namespace RestaurantManager.Views
                 }
 
                 lblKaraoke.Text = karaokeText;
-                lblKaraoke.Foreground = System.Windows.Media.Brushes.White; // ⬅️ БЕЛЫЙ ЦВЕТ
+                lblKaraoke.Foreground = System.Windows.Media.Brushes.White;
             }
             else
             {
@@ -129,7 +129,7 @@ namespace RestaurantManager.Views
                 lblKaraoke.Foreground = System.Windows.Media.Brushes.Gray;
             }
 
-            // ⬅️ СБОР ЗА ОБСЛУЖИВАНИЕ
+            // Сбор за обслуживание
             if (order.ServiceChargePercent.HasValue && order.ServiceChargePercent.Value > 0)
             {
                 string serviceChargeText = $"{order.ServiceChargePercent:F1}%";

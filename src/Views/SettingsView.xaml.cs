@@ -275,7 +275,7 @@ namespace RestaurantManager.Views
             }
         }
 
-        // ✅ УДАЛЕНИЕ ЗАКАЗОВ И МЕРОПРИЯТИЙ
+        // Удаление заказов и мероприятий
         private async void DeleteOrders_Click(object sender, MouseButtonEventArgs e)
         {
             // Two separate Yes answers are required; declining either one returns before any
