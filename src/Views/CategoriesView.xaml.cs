@@ -83,17 +83,10 @@ namespace RestaurantManager.Views
 
                     if (MessageBoxHelper.Ask("MsgConfirmDelete", "MsgConfirm"))
                     {
-                        try
-                        {
-                            _dbContext.Categories.Remove(category);
-                            await _dbContext.SaveChangesAsync();
-                            LoadCategories();
-                            MessageBoxHelper.Show("MsgSuccess", "MsgSuccess");
-                        }
-                        catch (Exception ex)
-                        {
-                            MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", icon: MessageBoxImage.Information);
-                        }
+                        _dbContext.Categories.Remove(category);
+                        await _dbContext.SaveChangesAsync();
+                        LoadCategories();
+                        MessageBoxHelper.Show("MsgSuccess", "MsgSuccess");
                     }
                 }
                 catch (Exception ex)

@@ -428,19 +428,12 @@ namespace RestaurantManager.Views
 
                 if (MessageBoxHelper.Ask("MsgConfirmDeleteCategory", "MsgConfirm"))
                 {
-                    try
-                    {
-                        // The category entity comes from the long-lived _dbContext, so the remove and
-                        // save go through that same context that is tracking it.
-                        _dbContext.IngredientCategories.Remove(category);
-                        await _dbContext.SaveChangesAsync();
-                        LoadCategories();
-                        MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
-                    }
+                    // The category entity comes from the long-lived _dbContext, so the remove and
+                    // save go through that same context that is tracking it.
+                    _dbContext.IngredientCategories.Remove(category);
+                    await _dbContext.SaveChangesAsync();
+                    LoadCategories();
+                    MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
             catch (Exception ex)

@@ -514,19 +514,12 @@ namespace RestaurantManager.Views
             
                 if (MessageBoxHelper.Ask("MsgConfirmDeleteCategory", "MsgConfirm"))
                 {
-                    try
-                    {
-                        // Category was loaded through the long-lived context, so it is already tracked
-                        // and Remove needs no attach.
-                        _dbContext.Categories.Remove(category);
-                        await _dbContext.SaveChangesAsync();
-                        LoadCategories();
-                        MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
-                    }
-                    catch (Exception ex)
-                    {
-                        MessageBoxHelper.ShowCustom("Қате: " + ex.Message, "MsgError", MessageBoxButton.OK, MessageBoxImage.Information);
-                    }
+                    // Category was loaded through the long-lived context, so it is already tracked
+                    // and Remove needs no attach.
+                    _dbContext.Categories.Remove(category);
+                    await _dbContext.SaveChangesAsync();
+                    LoadCategories();
+                    MessageBoxHelper.Show("MsgSuccess", "MsgSuccess", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
             catch (Exception ex)
