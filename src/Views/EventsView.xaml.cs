@@ -137,12 +137,12 @@ public partial class EventsView : UserControl
             if (_currentPage > _totalPages && _totalPages > 0) _currentPage = _totalPages;
             if (_currentPage < 1) _currentPage = 1;
 
-            // Rows are ordered by date, time and Id before Skip/Take so that each page is a fixed
-            // slice of the ordered rows.
+            // Rows are ordered by date and Id before Skip/Take so that each page is a fixed slice
+            // of the ordered rows. SQLite cannot order by the TimeSpan EventTime, so time is
+            // sorted below, in memory.
             var pagedQuery = query
                 .AsNoTracking()
                 .OrderBy(e => e.EventDate)
-                .ThenBy(e => e.EventTime)
                 .ThenBy(e => e.Id)
                 .Skip((_currentPage - 1) * PageSize)
                 .Take(PageSize);
