@@ -78,17 +78,15 @@ namespace RestaurantManager.Views
                     cmbCategory.Items.Add(new ComboBoxItem { Content = category.Name, Tag = category.Id });
                 }
             
-                if (_editingIngredient != null)
+                // Категория ингредиента при правке, иначе категория по умолчанию
+                if (_editingIngredient != null || _defaultCategoryId.HasValue)
                 {
-                    cmbCategory.SelectedItem = cmbCategory.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Tag?.ToString() == _editingIngredient.CategoryId?.ToString());
-                }
-                else if (_defaultCategoryId.HasValue)
-                {
+                    var categoryTag = _editingIngredient != null ? _editingIngredient.CategoryId?.ToString() : _defaultCategoryId?.ToString();
                     foreach (ComboBoxItem item in cmbCategory.Items)
                     {
-                        // When a default category is given but no item matches, the selection is left
+                        // When a category is given but no item matches, the selection is left
                         // empty rather than falling back to the first item.
-                        if (item.Tag?.ToString() == _defaultCategoryId.Value.ToString())
+                        if (item.Tag?.ToString() == categoryTag)
                         {
                             cmbCategory.SelectedItem = item;
                             break;
